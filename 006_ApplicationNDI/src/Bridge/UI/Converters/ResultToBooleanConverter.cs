@@ -1,0 +1,15 @@
+using Application.NDI.Common.ValueConverters;
+
+namespace Application.NDI.Bridge.UI.Converters
+{
+	/// <summary>
+	/// Any non-null value gives true, even false or an empty string.
+	/// </summary>
+	public class ResultToBooleanConverter : IValueConverter
+	{
+		public object Convert(object value)
+		{
+			return value != null;
+		}
+	}
+}

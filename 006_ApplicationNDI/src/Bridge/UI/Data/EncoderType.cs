@@ -1,0 +1,16 @@
+using Application.NDI.Common.Attributes;
+
+namespace Application.NDI.Bridge.UI.Data
+{
+	public enum EncoderType
+	{
+		/// <summary>
+		/// ProxyHXRoot maps H264 to "h264", or to "h264_aac" in NDI4 compatibility mode.
+		/// </summary>
+		[DisplayName("H.264")]
+		H264,
+
+		[DisplayName("HEVC")]
+		HECV
+	}
+}

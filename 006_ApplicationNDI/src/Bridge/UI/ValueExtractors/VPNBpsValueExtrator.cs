@@ -1,0 +1,36 @@
+namespace Application.NDI.Bridge.UI.ValueExtractors
+{
+    #region Using Directives
+
+    using System;
+    using System.Linq;
+
+    using Application.NDI.Common;
+
+    #endregion Using Directives
+
+    /// <summary>
+    /// Reads a key=value word from a space-separated line and strips a trailing "Bps." unit.
+    /// </summary>
+    public class VPNBpsValueExtrator : IValueExtractor
+    {
+        public Func<string, string> ExtractionFunction(string key)
+        {
+            return s =>
+            {
+                var parts = s.Split(' ');
+                // Matches the exact key before '=', and throws if that key appears twice.
+                var result = parts.Where(x => x.Contains(key)).SingleOrDefault(x => x.Split('=')[0].Trim() == key);
+
+                // TrimEnd removes the whole suffix "Bps.", for example "rx=500Bps." gives "500".
+                result = result?.Split('=')[1]?.TrimEnd("Bps.", StringComparison.CurrentCulture);
+                if (!string.IsNullOrEmpty(result))
+                {
+                    return result;
+                }
+                // Empty string rather than null signals a missing value.
+                return string.Empty;
+            };
+        }
+    }
+}

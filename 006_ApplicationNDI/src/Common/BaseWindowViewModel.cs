@@ -1,0 +1,33 @@
+using Application.NDI.Common.Attributes;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using System.Reactive;
+
+namespace Application.NDI.Common
+{
+    /// <summary>
+    /// Commands are set by derived view models; BaseWindow subscribes to CloseWindow,
+    /// MinimizeWindow, Drag and MaximizeWindow in its constructor.
+    /// </summary>
+    public abstract class BaseWindowViewModel : BaseViewModel
+    {
+        #region Properties
+        [Reactive]
+        public ReactiveCommand<Unit, Unit> Drag { get; set; }
+        [Reactive]
+        public ReactiveCommand<Unit, Unit> OpenHelp { get; set; }
+        [Reactive]
+        public ReactiveCommand<Unit, Unit> CloseWindow { get; set; }
+        [Reactive]
+        public ReactiveCommand<Unit, Unit> MinimizeWindow { get; set; }
+        [Reactive]
+        [Handler(nameof(Dummy))]
+        public ReactiveCommand<bool, bool> MaximizeWindow { get; set; }
+        #endregion
+        /// <summary>
+        /// Identity handler: the command returns its bool argument unchanged, which BaseWindow
+        /// reads as the requested maximized state.
+        /// </summary>
+        protected bool Dummy(bool value) { return value; }
+    }
+}
