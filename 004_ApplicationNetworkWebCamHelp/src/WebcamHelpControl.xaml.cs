@@ -1157,7 +1157,7 @@ namespace Application_Network_WebCamHelp
 
             // Only the main page registers this control with NdiApp, so the registration form
             // never becomes the target.
-            if (WebBrowser.CoreWebView2.Source.ToString().StartsWith("https://ndilauncher.host/NDI Launcher/src/index_win.html"))
+            if (Uri.UnescapeDataString(WebBrowser.CoreWebView2.Source).StartsWith("https://ndilauncher.host/NDI Launcher/src/index_win.html"))
                 NdiApp.WebcamHelpControlInstance = this;
         }
 

@@ -146,6 +146,7 @@ namespace Application_Network_TestPatterns
                 {
                     MessageBox.Show("This application is disabled.\n\nPlease contact your administrator.");
                     Close();
+                    return;
                 }
             }
 
@@ -413,7 +414,7 @@ namespace Application_Network_TestPatterns
             string target = "http://ndi.tv";
             try
             {
-                System.Diagnostics.Process.Start(target);
+                System.Diagnostics.Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
             }
             catch
             {
@@ -701,6 +702,7 @@ namespace Application_Network_TestPatterns
                                 memory.Write(ints, 0, count);
                             }
                         } while (count > 0);
+                        Array.Copy(memory.GetBuffer(), ints, Math.Min(memory.Length, bufferSize));
                     }
 
 
@@ -748,7 +750,7 @@ namespace Application_Network_TestPatterns
 
                 try
                 {
-                    var img = (Bitmap)System.Drawing.Image.FromFile(s, true);
+                    using var img = (Bitmap)System.Drawing.Image.FromFile(s, true);
                     if (img == null)
                     {
                         MessageBox.Show(string.Format("Failed to load {0}", Path.GetFileName(s)));
@@ -816,13 +818,13 @@ namespace Application_Network_TestPatterns
         {
             try
             {
-                var img = (Bitmap)System.Drawing.Image.FromFile(tp.YuvResource, true);
+                using var img = (Bitmap)System.Drawing.Image.FromFile(tp.YuvResource, true);
                 if (img == null)
                     return;
 
                 // The BGRA layout that LockBits returns for 32bpp ARGB is what the colour
                 // converter reads.
-                var img2 = img.Clone(new Rectangle(0, 0, img.Width, img.Height), PixelFormat.Format32bppArgb);
+                using var img2 = img.Clone(new Rectangle(0, 0, img.Width, img.Height), PixelFormat.Format32bppArgb);
 
                 int w = img2.Width;
                 int h = img2.Height;
@@ -831,23 +833,28 @@ namespace Application_Network_TestPatterns
 
                 int strideImage = img2Data.Stride;
 
-                // The frame takes the image's own size, with an alpha plane.
-                if (CreateMessage(w, h, true))
+                // Held as in OutputResource, so the timer cannot send between reallocating and
+                // filling the buffer.
+                lock (messageLockObj)
                 {
+                    // The frame takes the image's own size, with an alpha plane.
+                    if (CreateMessage(w, h, true))
+                    {
 
-                    int stride = w * 2;
-                    // The alpha plane starts after the UYVY data. For example, 1280×720 gives an
-                    // offset of 1,843,200 bytes.
-                    int offsetY = h * stride;
-                    IntPtr resultPtrY = (IntPtr)bufferPtr + offsetY;
+                        int stride = w * 2;
+                        // The alpha plane starts after the UYVY data. For example, 1280×720 gives an
+                        // offset of 1,843,200 bytes.
+                        int offsetY = h * stride;
+                        IntPtr resultPtrY = (IntPtr)bufferPtr + offsetY;
 
-                    ProcessingFX.color_conversion_bgra_uyvy(
-                        img2Data.Scan0, strideImage,
-                        bufferPtr, stride, resultPtrY,
-                        w, w, h,
-                        709);
+                        ProcessingFX.color_conversion_bgra_uyvy(
+                            img2Data.Scan0, strideImage,
+                            bufferPtr, stride, resultPtrY,
+                            w, w, h,
+                            709);
 
-                    SendMessage();
+                        SendMessage();
+                    }
                 }
             }
             catch { }

@@ -49,20 +49,18 @@ namespace ApplicationRemoteConnectionManager
 
 			try
 			{
-				// A missing or blank token key makes a new key and restarts every enabled own
-				// connection. Any registry failure takes the same path.
+				// A missing or blank token key makes a new key, which the connections started below
+				// use. Any registry failure takes the same path.
 				_tokenKey = Registry.GetValue(HKCU_WEBRTC_KEY, "TokenKey", null) as string;
 
 				if (string.IsNullOrWhiteSpace(_tokenKey))
 				{
 					GenerateTokenKey();
-					RevokeMyConnections();
 				}
 			}
 			catch
 			{
 				GenerateTokenKey();
-				RevokeMyConnections();
 			}
 
 			try
@@ -400,7 +398,8 @@ namespace ApplicationRemoteConnectionManager
 
 			// Own connections are written first and incoming ones after, matching the order
 			// LoadConfigJson reads them back.
-			configJson["ndi"]["networks"].Add(new JProperty("apps",JArray.FromObject(allConnections)));
+			configJson["ndi"]["networks"]["apps_version"] = CONFIG_VERSION;
+			((JObject)configJson["ndi"]["networks"]).Add(new JProperty("apps",JArray.FromObject(allConnections)));
 			try
 			{
 				File.WriteAllText(CONFIG_FILE_PATH, JsonConvert.SerializeObject(configJson, Formatting.Indented));
@@ -543,8 +542,8 @@ namespace ApplicationRemoteConnectionManager
 				// duplicate-property reason as "apps".
 				configJson["ndi"]["networks"]["apps_version"].Parent.Remove();
 			}
-			configJson["ndi"]["networks"].Add(new JProperty("apps_version", CONFIG_VERSION));
-			configJson["ndi"]["networks"].Add(new JProperty("apps", JArray.FromObject(allConnections)));
+			((JObject)configJson["ndi"]["networks"]).Add(new JProperty("apps_version", CONFIG_VERSION));
+			((JObject)configJson["ndi"]["networks"]).Add(new JProperty("apps", JArray.FromObject(allConnections)));
 
 			try
 			{
@@ -812,7 +811,8 @@ namespace ApplicationRemoteConnectionManager
 				allConnections.AddRange(_incomingConnections.ToList());
 			}
 
-			configJson["ndi"]["networks"].Add(new JProperty("apps",JArray.FromObject(allConnections)));
+			configJson["ndi"]["networks"]["apps_version"] = CONFIG_VERSION;
+			((JObject)configJson["ndi"]["networks"]).Add(new JProperty("apps",JArray.FromObject(allConnections)));
 			try
 			{
 				File.WriteAllText(CONFIG_FILE_PATH, JsonConvert.SerializeObject(configJson, Formatting.Indented));
@@ -1014,7 +1014,7 @@ namespace ApplicationRemoteConnectionManager
 			}
 			var con = s.DataContext as Connection;
 
-			if (s == null)
+			if (con == null)
 			{
 				return;
 			}
@@ -1065,7 +1065,7 @@ namespace ApplicationRemoteConnectionManager
 			}
 			var con = s.DataContext as Connection;
 
-			if (s == null)
+			if (con == null)
 			{
 				return;
 			}
@@ -1083,7 +1083,7 @@ namespace ApplicationRemoteConnectionManager
 			}
 			var con = s.DataContext as Connection;
 
-			if (s == null)
+			if (con == null)
 			{
 				return;
 			}
@@ -1111,7 +1111,7 @@ namespace ApplicationRemoteConnectionManager
 			}
 			var con = s.DataContext as Connection;
 
-			if (s == null)
+			if (con == null)
 			{
 				return;
 			}

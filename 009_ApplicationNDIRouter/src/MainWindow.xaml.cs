@@ -26,6 +26,7 @@ using Clipboard = System.Windows.Clipboard;
 using ControlsHelper = Components.UI.Controls.ControlsHelper;
 using DataObject = System.Windows.DataObject;
 using MediaElement = System.Windows.Controls.MediaElement;
+using NdiSourceControl = Components.UI.Controls.NdiSourceControl;
 using Path = System.Windows.Shapes.Path;
 using RadioButton = System.Windows.Controls.RadioButton;
 using TextBox = System.Windows.Controls.TextBox;
@@ -253,6 +254,7 @@ namespace Application.NDI.Router
             _serializationModel.ResetAll(false);
 
             _serializationModel = Serializer.Deserialize<SerializationModel>(filePath);
+            bool loadedAll = _serializationModel != null;
 
             if (_serializationModel != null)
             {
@@ -270,7 +272,7 @@ namespace Application.NDI.Router
                         _routerOutputModels.Count < Properties.Settings.Default.DefaultNumDestinations ||
                         _routerPresetModels.Count < Properties.Settings.Default.DefaultNumPresets)
                 {
-                    return false;
+                    loadedAll = false;
                 }
             }
 
@@ -286,8 +288,8 @@ namespace Application.NDI.Router
 
             RouterOutputModel.RouterOutputInstances.Clear();
 
-            // Null means deserialization failed, so the caller falls back.
-            return _serializationModel != null;
+            // False when deserialization failed or the layout is short, so the caller fills it up.
+            return loadedAll;
         }
 
         /// <summary>
@@ -327,28 +329,14 @@ namespace Application.NDI.Router
         }
 
         /// <summary>
-        /// Appends to the existing collections, with indexes 0 to N-1 taken from the NumInputs,
-        /// NumOutputs and NumPresets settings.
+        /// Fills the existing collections up to the NumInputs, NumOutputs and NumPresets settings,
+        /// with indexes after the last one (0 to N-1 when empty).
         /// </summary>
         private void PopulateRouterModels()
         {
-            for (int i = 0; i < Properties.Settings.Default.NumInputs; ++i)
-            {
-                var routerInputModel = new RouterInputModel(i);
-                _routerInputModels.Add(routerInputModel);
-            }
-
-            for (int i = 0; i < Properties.Settings.Default.NumOutputs; ++i)
-            {
-                var routerOutputModel = new RouterOutputModel(i, "");
-                _routerOutputModels.Add(routerOutputModel);
-            }
-
-            for (int i = 0; i < Properties.Settings.Default.NumPresets; ++i)
-            {
-                var routerPresetModel = new RouterPresetModel(i);
-                _routerPresetModels.Add(routerPresetModel);
-            }
+            RouterBaseModel.FillUp(_routerInputModels, Properties.Settings.Default.NumInputs, i => new RouterInputModel(i));
+            RouterBaseModel.FillUp(_routerOutputModels, Properties.Settings.Default.NumOutputs, i => new RouterOutputModel(i, ""));
+            RouterBaseModel.FillUp(_routerPresetModels, Properties.Settings.Default.NumPresets, i => new RouterPresetModel(i));
         }
 
         protected void HandlePopupActions()
@@ -530,7 +518,7 @@ namespace Application.NDI.Router
                 // in CopyButtonStyle.
                 data.RouterStyleDataJsonString = JsonConvert.SerializeObject(routerBaseModel);
 
-                return new DataObject(RouterDataOject.Name, data);
+                return new DataObject(RouterDataOject.Name, data.RouterStyleDataJsonString);
             }
             return null;
         }
@@ -653,9 +641,14 @@ namespace Application.NDI.Router
             if (sender is not NdiSourceControl.SourceCombo box)
                 return;
 
+            if (InputButtonPropertiesPopup.DataContext is not RouterInputModel routerInputModel)
+                return;
+
+            routerInputModel.SourceItem = e as NdiSourceControl.SourceItem;
+
             // A new source is applied only when the popup's input is the checked one, so editing
             // another input's source never reroutes.
-            if (InputButtonPropertiesPopup.DataContext is not RouterInputModel routerInputModel || !routerInputModel.IsSelected)
+            if (!routerInputModel.IsSelected)
                 return;
 
             SetInputRouterMapping(routerInputModel);
@@ -818,7 +811,12 @@ namespace Application.NDI.Router
 
             // The popup edits whatever model sits under the button it was placed on.
             if (radioButton.DataContext is RouterInputModel routerInputModel)
+            {
+                // The combo shows the input's source before the popup takes the input (its context
+                // is null since it closed), so showing it is not taken for a new choice.
+                InputButtonPropertiesPopupSourceCombo.SelectedItem = routerInputModel.SourceItem;
                 srcElement.DataContext = routerInputModel;
+            }
         }
 
         private void OnOutputButtonPropertiesPopupOpened(object sender, EventArgs e)
@@ -910,6 +908,7 @@ namespace Application.NDI.Router
             // Same rule as inputs: the first output gets 0, and later ones get the last index plus
             // one.
             var routerOutputModel = new RouterOutputModel((val == 0 ? val : _routerOutputModels[val - 1].Index + 1), "");
+            routerOutputModel.OnRoutingNameChanged += OnRoutingNameChanged;
 
             _routerOutputModels.Add(routerOutputModel);
         }
@@ -1205,7 +1204,7 @@ namespace Application.NDI.Router
             if (!Clipboard.ContainsData(RouterDataOject.Name))
                 return;
 
-            var routerDataOject = Clipboard.GetData(RouterDataOject.Name) as RouterDataOject;
+            var routerDataOject = new RouterDataOject { RouterStyleDataJsonString = Clipboard.GetData(RouterDataOject.Name) as string };
             if (routerDataOject == null)
                 return;
 

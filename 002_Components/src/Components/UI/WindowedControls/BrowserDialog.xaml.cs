@@ -102,13 +102,16 @@ namespace Components.UI.WindowedControls
             HaveDownload = false;
 
             // Obtain the underlying IWebBrowser2 of the browser control and
-            // suppress its script error dialogs
-            var serviceProvider = (IServiceProvider)TheWebBrowser.Document;
+            // suppress its script error dialogs, once its first document exists
+            TheWebBrowser.Navigated += (sender, e) =>
+            {
+                var serviceProvider = (IServiceProvider)TheWebBrowser.Document;
 
-            var serviceGuid = SID_SWebBrowserApp;
-            var iid = typeof(SHDocVw.IWebBrowser2).GUID;
-            myWebBrowser2 = (SHDocVw.IWebBrowser2)serviceProvider.QueryService(ref serviceGuid, ref iid);
-            myWebBrowser2.Silent = true;
+                var serviceGuid = SID_SWebBrowserApp;
+                var iid = typeof(SHDocVw.IWebBrowser2).GUID;
+                myWebBrowser2 = (SHDocVw.IWebBrowser2)serviceProvider.QueryService(ref serviceGuid, ref iid);
+                myWebBrowser2.Silent = true;
+            };
         }
 
         /// <summary>
@@ -158,7 +161,7 @@ namespace Components.UI.WindowedControls
                 if (!string.IsNullOrEmpty(CancelURL) && !string.IsNullOrEmpty(e1.UrlString) && e1.UrlString.StartsWith(CancelURL))
                 {
                     e.Cancel = true;
-                    myWebBrowser2.Stop();
+                    myWebBrowser2?.Stop();
                 }
 
                 NavigationEvent(this, e1);
@@ -170,7 +173,7 @@ namespace Components.UI.WindowedControls
                 if (urlname.Contains(FileToDownload) || Regex.IsMatch(urlname, ".*\\.(?:msi|exe|dmg|zip)"))
                 {
                     e.Cancel = true;
-                    myWebBrowser2.Stop();
+                    myWebBrowser2?.Stop();
 
                     DisplayMode primDisplayMode = DisplayManager.PrimaryDisplay.CurrentDisplayMode;
                     // error check if zip file is NOT one we are looking for
@@ -265,7 +268,7 @@ namespace Components.UI.WindowedControls
             {
                 progressdialog.Close();
                 progressdialog = null;
-                HaveDownload = true;
+                HaveDownload = e.Error == null && !e.Cancelled;
                 // it is better to delay this action for a short time to make the user aware
                 Thread.Sleep(500);
                 Close();

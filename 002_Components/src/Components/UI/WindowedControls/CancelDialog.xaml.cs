@@ -16,6 +16,21 @@ namespace Components.UI.WindowedControls
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="CancelDialog"/> class as the view of <paramref name="model"/>.
+        /// </summary>
+        public CancelDialog(CancelDialogModel model) : this()
+        {
+            DataContext = model;
+            Width = 400;
+            Height = 220;
+            Title = model.Title;
+            Dialog_Title.Content = model.Title;
+            Dialog_Message.Text = model.Message;
+            OKButton.Content = "OK";
+            CancelButton.Content = model.CancelLabel;
+        }
         #endregion Constructor
 
         #region Event Handler

@@ -28,7 +28,7 @@ namespace Components.UI.WindowedControls
             }
             Message = message;
             Title = title;
-        }//End of CancelDialogMode
+        }//End of CancelWithProgressDialogModel
         #endregion Constructor
 
         #region Properties
@@ -79,9 +79,9 @@ namespace Components.UI.WindowedControls
         /// <returns>A new object that is a copy of this instance.</returns>
         public override object Clone()
         {
-            return new CancelDialogModel(Message, Title, CancelLabel) { DialogResult = DialogResult };
+            return new CancelWithProgressDialogModel(Message, Title, CancelLabel) { DialogResult = DialogResult, ProgressRectWidth = ProgressRectWidth };
         }
         #endregion Methods
 
-    }//End of CancelDialogModel
+    }//End of CancelWithProgressDialogModel
 }

@@ -73,6 +73,7 @@ namespace Components.UI.WindowedControls
         /// <param name="e">Arguments of the Event </param>
         private void OnMouseDown(object sender, MouseButtonEventArgs e)
         {
+            _currentPosition = e.GetPosition(this);
             if (_currentPosition.X < 0 || _currentPosition.X > ActualWidth ||
                 _currentPosition.Y < 0 || _currentPosition.Y > ActualHeight)
             {

@@ -14,7 +14,7 @@ namespace Components.UI.WindowedControls
         public string Comment { get; set; }
         public override object Clone()
         {
-            return new CommentDisplayNameDialogModel(this.DisplayName, this.Comment);
+            return new CommentDisplayNameDialogModel(this.DisplayName, this.Comment) { DialogResult = DialogResult };
         }//End of Clone
     }//End of class CommentDisplayNameDialogModel
 }//End of namespace

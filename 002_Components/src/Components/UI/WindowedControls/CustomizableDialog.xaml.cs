@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Input;
 
 namespace Components.UI.WindowedControls
@@ -51,6 +54,33 @@ namespace Components.UI.WindowedControls
         public CustomizableDialog()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="CustomizableDialog"/> class as the view of <paramref name="model"/>:
+        /// Button_2 confirms, Button_1 cancels and is hidden without a cancel label.
+        /// </summary>
+        public CustomizableDialog(DisplayWarningDialog model) : this()
+        {
+            DataContext = model;
+            Width = 400;
+            Height = 220;
+            Title = model.Title;
+            Dialog_Title.Content = model.Title;
+            Dialog_Message.Text = model.Message;
+            Button_2.Content = model.OkLabel;
+            Button_2.IsDefault = true;
+            Button_2.Click += (sender, e) => DialogResult = true;
+            Button_1.Content = model.CancelLabel;
+            Button_1.IsCancel = true;
+            Button_1.Visibility = model.CancelLabel == null ? Visibility.Collapsed : Visibility.Visible;
+            if (model is DisplayWarningDialogWithURLNoCancelButton withUrl)
+            {
+                var link = new Hyperlink(new Run(withUrl.LinkText)) { NavigateUri = new Uri(withUrl.Url) };
+                link.RequestNavigate += (sender, e) => Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
+                Dialog_Alert1.Inlines.Add(link);
+                Alert_Stack.Visibility = Visibility.Visible;
+            }
         }
 
         #endregion Constructors

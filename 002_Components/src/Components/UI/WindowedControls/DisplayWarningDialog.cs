@@ -42,7 +42,7 @@ namespace Components.UI.WindowedControls
         /// <returns>A new object that is a copy of this instance.</returns>
         public override object Clone()
         {
-            return new DisplayWarningDialog(Title, Message) { DialogResult = DialogResult };
+            return MemberwiseClone();
         }
     }//End of class DisplayWarningDialog
 }//End of namespace

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NAudio.CoreAudioApi;
+
+namespace ApplicationRemoteConnectionManager
+{
+	/// <summary>
+	/// Lists the active Windows audio capture endpoints (Core Audio, through NAudio) for the talkback source list.
+	/// </summary>
+	public class AudioDeviceEnumerator : IDisposable
+	{
+		private readonly MMDeviceEnumerator _enumerator = new MMDeviceEnumerator();
+
+		public IEnumerable<AudioInputDevice> GetAudioInputDevices()
+		{
+			return _enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
+				.Select(device => new AudioInputDevice { DeviceFriendlyName = device.FriendlyName })
+				.ToList();
+		}
+
+		public void Dispose()
+		{
+			_enumerator.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// A local audio input offered as talkback source; stored as "&lt;DeviceFriendlyName&gt;|audio_input_device".
+	/// </summary>
+	public class AudioInputDevice
+	{
+		public string DeviceFriendlyName { get; set; }
+
+		public override string ToString()
+		{
+			return DeviceFriendlyName;
+		}
+	}
+}

@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Components.UI.Controls;
+using Components.UI.Controls.NdiSourceControl;
+using Components.UI.WindowedControls;
+using NewTek;
+using Xunit;
+
+namespace Tests.Components
+{
+    public class ComponentsTests
+    {
+        [Fact]
+        public void NdiSourceControllerListsASendersSourceAndDropsItWhenDestroyed()
+        {
+            var name = "Talkback " + Guid.NewGuid();
+            SourceItem added = null;
+            EventHandler<System.Collections.Generic.List<SourceItem>> onAdded = (s, items) => added ??= items.FirstOrDefault(i => i.FullName.EndsWith($" ({name})"));
+            NdiSourceController.SourcesAdded += onAdded;
+            try
+            {
+                var utf8Name = Marshal.StringToCoTaskMemUTF8(name);
+                var settings = new NDIlib.send_create_t { p_ndi_name = utf8Name };
+                var sender = NDIlib.send_create(ref settings);
+                Marshal.FreeCoTaskMem(utf8Name);
+
+                NdiSourceController.RefreshSourceList();
+                var listed = NdiSourceController.GetCurrentSources.Single(pair => pair.Key.EndsWith($" ({name})"));
+                Assert.Equal($"{Environment.MachineName.ToUpperInvariant()} ({name})", listed.Key);
+                Assert.Same(added, listed.Value.Single());
+
+                NDIlib.send_destroy(sender);
+                NdiSourceController.RefreshSourceList();
+                Assert.DoesNotContain(NdiSourceController.GetCurrentSources, pair => pair.Key == listed.Key);
+            }
+            finally
+            {
+                NdiSourceController.SourcesAdded -= onAdded;
+            }
+        }
+
+        [Fact]
+        public async Task ForEachAsyncRunsEveryBodyAtMostDegreeAtOnce()
+        {
+            int running = 0, maxRunning = 0, done = 0;
+            await ControlsHelper.ForEachAsync(Enumerable.Range(0, 8), 2, async i =>
+            {
+                var now = Interlocked.Increment(ref running);
+                lock (this)
+                    maxRunning = Math.Max(maxRunning, now);
+                await Task.Delay(30);
+                Interlocked.Decrement(ref running);
+                Interlocked.Increment(ref done);
+            });
+            Assert.Equal(8, done);
+            Assert.Equal(2, maxRunning);
+        }
+
+        [Fact]
+        public void DialogModelClonesKeepTheirTypeAndTexts()
+        {
+            var progress = new CancelWithProgressDialogModel("Copying", "Progress", "Stop") { PercentComplete = 50, DialogResult = true };
+            var progressClone = Assert.IsType<CancelWithProgressDialogModel>(progress.Clone());
+            Assert.Equal(("Copying", "Progress", "Stop", 125, (bool?)true),
+                (progressClone.Message, progressClone.Title, progressClone.CancelLabel, progressClone.ProgressRectWidth, progressClone.DialogResult));
+
+            var warning = new DisplayWarningDialogWithURLNoCancelButton("Warning", "Forward the port.", "https://example.com/help", "Click here");
+            var warningClone = Assert.IsType<DisplayWarningDialogWithURLNoCancelButton>(warning.Clone());
+            Assert.Equal(("Warning", "Forward the port.", "https://example.com/help", "Click here", "OK", (string)null),
+                (warningClone.Title, warningClone.Message, warningClone.Url, warningClone.LinkText, warningClone.OkLabel, warningClone.CancelLabel));
+        }
+    }
+}
