@@ -1,4 +1,5 @@
 using Application.NDI.Common;
+using Application.NDI.Common.Bindable;
 using System;
 using System.Reactive.Disposables;
 using System.Windows;
@@ -97,8 +98,8 @@ namespace Application.NDI.Common
             var win = NDIApplication.Host.Services.GetService<Q>();
             if (initialData != null)
             {
-                // Copies the current values first, then keeps the dialog following later changes
-                // of initialData; the binding is disposed with the dialog.
+                // Copies the current values first; the binding then carries the dialog's changes
+                // back into initialData, and is disposed with the dialog.
                 initialData.ReactiveCopy(win.ViewModel);
             }
             win.ViewModel.ReactiveBindOneWay(initialData, true).AddToDisposables(win);

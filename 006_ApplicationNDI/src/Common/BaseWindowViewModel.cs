@@ -23,7 +23,25 @@ namespace Application.NDI.Common
         [Reactive]
         [Handler(nameof(Dummy))]
         public ReactiveCommand<bool, bool> MaximizeWindow { get; set; }
+        [Reactive]
+        public bool ShowHelpButton { get; set; }
+        [Reactive]
+        public bool ShowCloseButton { get; set; }
+        [Reactive]
+        public bool ShowMinimizeButton { get; set; }
+        [Reactive]
+        public bool ShowMaximizeButton { get; set; }
         #endregion
+        /// <summary>
+        /// Every window shows help, close, minimize and maximize buttons until a subclass turns one off.
+        /// </summary>
+        protected BaseWindowViewModel()
+        {
+            ShowHelpButton = true;
+            ShowCloseButton = true;
+            ShowMinimizeButton = true;
+            ShowMaximizeButton = true;
+        }
         /// <summary>
         /// Identity handler: the command returns its bool argument unchanged, which BaseWindow
         /// reads as the requested maximized state.

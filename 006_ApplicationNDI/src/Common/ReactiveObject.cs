@@ -113,5 +113,8 @@ namespace Application.NDI.Common
         {
             Disposables?.Dispose();
         }
+
+        /// <summary>Raises a property change; PropertyChanged.Fody calls it from every woven setter.</summary>
+        protected void OnPropertyChanged(string propertyName) => this.RaisePropertyChanged(propertyName);
     }
 }

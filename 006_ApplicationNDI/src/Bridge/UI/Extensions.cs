@@ -1,9 +1,8 @@
-using Application.NDI.Bridge.UI.Attributes;
 using System;
 using System.Linq;
 using System.Windows.Markup;
 
-namespace Application.NDI.Bridge.UI
+namespace Application.NDI.Bridge.Common
 {
     internal static class Extensions
     {

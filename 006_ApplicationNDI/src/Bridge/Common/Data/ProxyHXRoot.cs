@@ -11,7 +11,7 @@ namespace Application.NDI.Bridge.Common.Data
     /// Instance numbering starts at 1, so a single instance is written as 1 of 1 rather than 0.
     /// </summary>
     public class Parallel
-        : ReactiveObjectBase
+        : Application.NDI.Common.ReactiveObject
     {
         [ReactiveUI.Fody.Helpers.Reactive]
         [JsonPropertyName(@"instance")]
@@ -33,7 +33,7 @@ namespace Application.NDI.Bridge.Common.Data
     /// NDI4CompatibilityMode and Quality values, none of which are serialized.
     /// </summary>
     public class ProxyHXRoot
-        : ReactiveObjectBase
+        : Application.NDI.Common.ReactiveObject
         , IHXEncoderSettingsData
     {
         [ReactiveUI.Fody.Helpers.Reactive]

@@ -8,7 +8,7 @@ namespace Application.NDI.Bridge.Common.Models
     /// <summary>
     /// Provides basic UI settings that allows specifying the groups and the video quality of the bridge.
     /// </summary>
-    public class BridgeModel : ReactiveObjectBase, IBridgeData, IHXEncoderSettingsData
+    public class BridgeModel : ReactiveObject, IBridgeData, IHXEncoderSettingsData
     {
         // REMARK : IBridge DATA
         /// <summary>

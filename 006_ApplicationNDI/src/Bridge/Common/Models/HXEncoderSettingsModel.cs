@@ -7,7 +7,7 @@ namespace Application.NDI.Bridge.Common.Models
     /// <summary>
     /// Provides encoder settings for HX encoding.
     /// </summary>
-    public class HXEncoderSettingsModel : ReactiveObjectBase, IHXEncoderSettingsData
+    public class HXEncoderSettingsModel : ReactiveObject, IHXEncoderSettingsData
     {
         /// <summary>
         /// Gets or sets the <see cref="Quality"/> of the video encoded via HX.

@@ -1,9 +1,9 @@
 using System;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Models;
-using Application.NDI.Bridge.Common.ValueConverters;
-using Application.NDI.Bridge.Common.ValueExtractors;
+using Application.NDI.Bridge.UI.ValueExtractors;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
 using Application.NDI.Common.Converters;
@@ -13,6 +13,7 @@ using Application.NDI.Common.Services;
 using Application.NDI.Common.Utilities;
 using Application.NDI.Common.ValueConverters;
 using Microsoft.Extensions.Logging;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Application.NDI.Bridge.Common.Services
@@ -50,6 +51,42 @@ namespace Application.NDI.Bridge.Common.Services
         [Reactive, OutputBinding("Total", typeof(ProxyHXKbitValueExtractor), typeof(StringToUintValueConverter))] public uint TotalKbits { get; set; }
         [Reactive, OutputBinding("encoder", typeof(ProxyHXEncodingLimitExtractor), typeof(ResultToBooleanConverter))] public bool EncodingLimitReached { get; set; }
         [Reactive, OutputBinding("decoder", typeof(ProxyHXDecodingLimitExtractor), typeof(ResultToBooleanConverter))] public bool DecodingLimitReached { get; set; }
+
+        #endregion
+
+        #region Constructors
+
+        public ProxyHXService(SourceSettings srcSettings,
+            DestinationSettings destSettings,
+            DiscoveryService discoveryService,
+            ApplicationSettingsService settingsService,
+            ILogger<ProxyHXService> logger)
+            : base("Application.Network.ProxyHX.x64.exe", logger)
+        {
+            m_srcSettings = srcSettings;
+            m_destSettings = destSettings;
+            m_discoveryService = discoveryService;
+            m_settingsService = settingsService;
+            m_eventId = new EventId(1, ProcessName);
+
+            this.WhenAnyValue(x => x.ProcessState)
+                .Subscribe(x => logger.Log(LogLevel.Information, m_eventId, $"[{ProcessName}] {x}"))
+                .AddToDisposables(this);
+            Errors
+                .Subscribe(x => logger.Log(LogLevel.Error, m_eventId, $"[{ProcessName}] {x}"))
+                .AddToDisposables(this);
+            Output
+                .Subscribe(x => logger.Log(LogLevel.Information, m_eventId, $"[{ProcessName}] {x}"))
+                .AddToDisposables(this);
+
+            // GPULimitsReached is set only when an encoder or decoder limit has been reported and
+            // more than 3 video channels (VidH plus VidL) are active.
+            m_limitHandle = this.WhenAnyValue(x => x.EncodingLimitReached, x => x.DecodingLimitReached)
+                .Select(x => x.Item1 || x.Item2)
+                .CombineLatest(this.WhenAnyValue(x => x.NumOfVidHChannels, x => x.NumOfVidLChannels).Select(x => x.Item1 + x.Item2))
+                .Select(x => x.First && x.Second > 3)
+                .BindTo(this, x => x.GPULimitsReached);
+        }
 
         #endregion
 

@@ -13,10 +13,10 @@ public abstract class BridgeViewModel : Application.NDI.Common.BaseViewModel
 		// Builds ILogger<T> for the concrete subclass type at runtime, so log categories name the
 		// derived screen, not BridgeViewModel.
 		Type typedLogger = typeof(ILogger<>).MakeGenericType(this.GetType());
-		ILogger? logger = Application.NDI.Common.NDIApplication._Host.Services.GetService(typedLogger) as ILogger;
+		ILogger? logger = Application.NDI.Common.NDIApplication.Host.Services.GetService(typedLogger) as ILogger;
 
 		// Runs from the base constructor, before derived constructors and field initializers;
 		// logger may be null if none is registered.
-		Initialize(Application.NDI.Common.NDIApplication._Host.Services, logger!);
+		Initialize(Application.NDI.Common.NDIApplication.Host.Services, logger!);
 	}
 }

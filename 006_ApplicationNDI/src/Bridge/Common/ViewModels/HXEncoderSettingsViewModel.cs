@@ -5,7 +5,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Services;
-using Application.NDI.Bridge.UI.ViewModels;
+using Application.NDI.Common.Services;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
 using DynamicData.Binding;

@@ -6,7 +6,7 @@ using System.Reactive.Linq;
 using System.Text;
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Services;
-using Application.NDI.Bridge.UI.Data;
+using Application.NDI.Common.Utilities;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
 using Microsoft.Extensions.DependencyInjection;
@@ -45,7 +45,7 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
 
     public string ResetEncryptionHandler()
     {
-        EncryptionKey = CryptoUtil.GenerateKey();
+        EncryptionKey = CryptoUtil.GenerateRandomEncryptionKey(16, 4);
         return EncryptionKey;
     }
     
@@ -83,6 +83,9 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
 
     public HostViewModel() : base()
     {
+        // Initialize runs from the base constructor, before ConnectionViewModel sets Port, so the
+        // first test runs here.
+        m_portForwardingService?.RunTestAsync(Port);
     }
 
     public override void Initialize(IServiceProvider serviceProvider, ILogger logger)
@@ -152,10 +155,10 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
             .BindTo(this, x => x.StatusMessage)
             .AddToDisposables(this);
 
-        // The client count message only replaces the waiting message once at least one client is
-        // connected and no shutdown is in progress.
-        m_vpnService.WhenAnyValue(x => x.ActiveConnections).Where(x => x >= 1 && IsRunning && !IsShuttingDown)
-            .Select(x => $"Bridge is active with {x} client connections.")
+        // The client count message replaces the waiting message while at least one client is
+        // connected and no shutdown is in progress; when the last one leaves, the host waits again.
+        m_vpnService.WhenAnyValue(x => x.ActiveConnections).Where(x => IsRunning && !IsShuttingDown)
+            .Select(x => x >= 1 ? $"Bridge is active with {x} client connections." : "Waiting for clients...")
             .BindTo(this, x => x.StatusMessage)
             .AddToDisposables(this);
         
@@ -179,7 +182,6 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
             .AddToDisposables(this);
 
         SetupPortForwardingTestBindings();
-        m_portForwardingService?.RunTestAsync(Port);
     }
 
     /// <summary>
@@ -218,8 +220,8 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
             .Where(x => x)
             .Subscribe(x => {m_portForwardingService?.RunTestAsync(Port); }).AddToDisposables(this);
         
-        // Port's first two values are skipped so that only later edits retest; the initial value
-        // is already tested at the end of Initialize.
+        // Port's first two values (0, then the constructor's) are skipped so that only later edits
+        // retest; the constructor's value is tested in the constructor.
         this.WhenAnyValue(x => x.Port).Skip(2).Subscribe(x =>
         {
             if (VerifyIPSettings == false)

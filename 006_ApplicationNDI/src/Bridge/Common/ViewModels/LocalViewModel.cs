@@ -2,6 +2,7 @@ using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Services;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
+using Application.NDI.Common.Services;
 using Application.NDI.Common.Threads;
 
 using Microsoft.Extensions.DependencyInjection;
@@ -79,7 +80,7 @@ namespace Application.NDI.Bridge.Common.ViewModels
             // alone until IsRunning changes again.
             this.WhenAnyValue(p => p.IsShuttingDown).Where(x => x).Select(x => "NDI Bridge is shutting down...").BindTo(this, vm => vm.StatusMessage).AddToDisposables(this);
 
-            KeyValueService keyValueService = NDIApplication._Host.Services.GetRequiredService<KeyValueService>();
+            KeyValueService keyValueService = NDIApplication.Host.Services.GetRequiredService<KeyValueService>();
             // Every IsRunning value, including the initial false, is written to the shared
             // key-value store under "IsRunning".
             this.WhenAnyValue(p => p.IsRunning).Subscribe(x => keyValueService.SetValue<bool>("IsRunning", x)).AddToDisposables(this);
@@ -106,9 +107,9 @@ namespace Application.NDI.Bridge.Common.ViewModels
         /// </summary>
         public void StartHandler()
         {
-            ApplicationSettingsService applicationSettingsService = NDIApplication._Host.Services.GetService<ApplicationSettingsService>();
+            ApplicationSettingsService applicationSettingsService = NDIApplication.Host.Services.GetService<ApplicationSettingsService>();
 
-            SourceSettings sourceSettings = NDIApplication._Host.Services.GetService<SourceSettings>();
+            SourceSettings sourceSettings = NDIApplication.Host.Services.GetService<SourceSettings>();
 
             // The chosen groups are copied into the source settings before saving so the saved
             // file holds them.
@@ -120,7 +121,7 @@ namespace Application.NDI.Bridge.Common.ViewModels
 
         public void RefreshGroupsHandler()
         {
-            global::NDI.Common.NDISettings ndiMasterSettings = NDIApplication._Host.Services.GetService<global::NDI.Common.NDISettings>();
+            global::NDI.Common.NDISettings ndiMasterSettings = NDIApplication.Host.Services.GetService<global::NDI.Common.NDISettings>();
 
             this.GroupNames = ndiMasterSettings.NDIRoot.Groups.Receive;
 

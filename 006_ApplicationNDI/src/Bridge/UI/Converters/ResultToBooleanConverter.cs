@@ -1,6 +1,6 @@
 using Application.NDI.Common.ValueConverters;
 
-namespace Application.NDI.Bridge.UI.Converters
+namespace Application.NDI.Common.Converters
 {
 	/// <summary>
 	/// Any non-null value gives true, even false or an empty string.

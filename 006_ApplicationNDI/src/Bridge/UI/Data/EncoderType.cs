@@ -1,6 +1,6 @@
 using Application.NDI.Common.Attributes;
 
-namespace Application.NDI.Bridge.UI.Data
+namespace Application.NDI.Bridge.Common.Data
 {
 	public enum EncoderType
 	{
@@ -11,6 +11,9 @@ namespace Application.NDI.Bridge.UI.Data
 		H264,
 
 		[DisplayName("HEVC")]
-		HECV
+		HEVC,
+
+		[DisplayName("HEVC 10-bit")]
+		HEVC10
 	}
 }

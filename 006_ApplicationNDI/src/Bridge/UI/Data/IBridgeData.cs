@@ -2,7 +2,7 @@ using ReactiveUI.Fody.Helpers;
 using System.Text.Json.Serialization;
 using Application.NDI.Common;
 
-namespace Application.NDI.Bridge.UI.Data
+namespace Application.NDI.Bridge.Common.Data
 {
 	/// <summary>
 	/// Group and bridge name fields common to bridge data. BridgeLaunchConfig implements them

@@ -2,7 +2,7 @@ using ReactiveUI.Fody.Helpers;
 using System.Text.Json.Serialization;
 using Application.NDI.Common;
 
-namespace Application.NDI.Bridge.UI.Data
+namespace Application.NDI.Bridge.Common.Data
 {
 	/// <summary>
 	/// Port, buffer, address and key fields shared by connection data, such as BridgeLaunchConfig.

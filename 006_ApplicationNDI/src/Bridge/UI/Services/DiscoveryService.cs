@@ -8,7 +8,7 @@ using ReactiveUI.Fody.Helpers;
 using System.Threading.Tasks;
 using System;
 
-namespace Application.NDI.Bridge.UI.Services
+namespace Application.NDI.Bridge.Common.Services
 {
     /// <summary>
     /// Hosts the local discovery server, which is launched once through Init.

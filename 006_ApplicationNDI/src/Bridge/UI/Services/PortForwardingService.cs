@@ -9,7 +9,7 @@ using System.Net;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 
-namespace Application.NDI.Bridge.UI.Services
+namespace Application.NDI.Bridge.Common.Services
 {
     public sealed class PortForwardingService : ProcessHost, ITransientService
     {

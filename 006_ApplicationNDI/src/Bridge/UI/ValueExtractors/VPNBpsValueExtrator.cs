@@ -6,6 +6,7 @@ namespace Application.NDI.Bridge.UI.ValueExtractors
     using System.Linq;
 
     using Application.NDI.Common;
+    using Application.NDI.Common.Extensions;
 
     #endregion Using Directives
 

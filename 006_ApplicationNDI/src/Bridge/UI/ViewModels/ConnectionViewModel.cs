@@ -5,8 +5,8 @@ using System.Net;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
-using Application.NDI.Bridge.UI.Data;
-using Application.NDI.Bridge.UI.Services;
+using Application.NDI.Bridge.Common.Data;
+using Application.NDI.Bridge.Common.Services;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,7 +16,7 @@ using ReactiveUI.Fody.Helpers;
 using ReactiveUI.Validation.Extensions;
 using ReactiveUI.Validation.Helpers;
 
-namespace Application.NDI.Bridge.UI.ViewModels
+namespace Application.NDI.Bridge.Common.ViewModels
 {
     public class ConnectionViewModel : LocalViewModel, IConnectionData
     {
@@ -38,9 +38,9 @@ namespace Application.NDI.Bridge.UI.ViewModels
                 .BindTo(this, x => x.PortString)
                 .AddToDisposables(this);
 
-            // Update Port
+            // Update Port; text that is no port number is left as typed
             this.WhenAnyValue(x => x.PortString)
-                .Where(x => !string.IsNullOrEmpty(x))
+                .Where(x => ushort.TryParse(x, out _))
                 .Select(x => ushort.Parse(x))
                 .BindTo(this, x => x.Port)
                 .AddToDisposables(this);

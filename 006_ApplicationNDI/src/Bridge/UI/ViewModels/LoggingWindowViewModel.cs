@@ -1,6 +1,7 @@
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Common;
 using Application.NDI.Common.Attributes;
+using Application.NDI.Common.Threads;
 using Microsoft.Win32;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -13,7 +14,7 @@ namespace Application.NDI.Bridge.UI.ViewModels;
 
 public class LoggingWindowViewModel : BaseWindowViewModel
 {
-  public ObservableConcurrentQueue<LogEntry> LogEntries { get; init; }
+  public ObservableConcurrentQueue<LogEntry> LogEntries { get; init; } = new ObservableConcurrentQueue<LogEntry>();
   
   private readonly LogFilterSettings m_filterSettings;
 
@@ -24,6 +25,14 @@ public class LoggingWindowViewModel : BaseWindowViewModel
   public ReactiveCommand<Unit, Unit> ExportCommand { get; set; }
   
   public ReactiveCommand<Unit, Unit> FilterCommand { get; set; }
+
+  /// <summary>
+  /// Every entry the program logs (and the last ones logged before) is added through _AddLogEntry.
+  /// </summary>
+  public LoggingWindowViewModel(LogSink logSink)
+  {
+    logSink.Entries.Subscribe(_AddLogEntry).AddToDisposables(this);
+  }
   
   /// <summary>
   /// async void: exceptions from the write are not returned to any caller.
