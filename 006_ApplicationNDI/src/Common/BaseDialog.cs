@@ -53,7 +53,7 @@ namespace Application.NDI.Common
         /// <summary>
         /// Blocks until the child closes and returns its view model for the caller to read results.
         /// </summary>
-        protected R OpenDialog<Q, R>() where Q : BaseDialog<R> where R : BaseDialogViewModel, IDataDefinition
+        protected R OpenDialog<Q, R>() where Q : BaseDialog<R> where R : BaseDialogViewModel
         {
             var win = NDIApplication.Host.Services.GetService<Q>();
             win.Owner = this;
@@ -87,6 +87,7 @@ namespace Application.NDI.Common
             var temp = new DialogShell();
             Content = temp;
             Grid.SetRow(control, 1);
+            Grid.SetColumnSpan(control, 2);
             temp.MainGrid.Children.Add(control);
         }
 

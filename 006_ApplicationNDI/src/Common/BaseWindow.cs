@@ -67,7 +67,7 @@ namespace Application.NDI.Common
         /// Non-modal with no Owner; returns as soon as the dialog is shown, so the returned view
         /// model holds no user input yet.
         /// </summary>
-        protected R OpenDialog<Q, R>() where Q : BaseDialog<R> where R : BaseDialogViewModel, IDataDefinition
+        protected R OpenDialog<Q, R>() where Q : BaseDialog<R> where R : BaseDialogViewModel
         {
             var win = NDIApplication.Host.Services.GetService<Q>();
             win.Show();
@@ -118,6 +118,7 @@ namespace Application.NDI.Common
             var temp = new WindowShell();
             Content = temp;
             Grid.SetRow(control, 1);
+            Grid.SetColumnSpan(control, 2);
             temp.MainGrid.Children.Add(control);
         }
 

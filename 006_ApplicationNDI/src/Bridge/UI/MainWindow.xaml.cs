@@ -74,10 +74,9 @@ namespace Application.NDI.Bridge.UI
                     if (quit && ViewModel.IsRunningAggregate)
                     {
                         // subscribe to all of the host processes
-                        var processStateObservables = ProcessHost._ProcessHosts.Select(x => x.WhenAnyValue(y => y.ProcessState)
-                                                                                             .Select(y => y is ProcessState.Running
-                                                                                                                       or ProcessState.Crashed
-                                                                                                                       or ProcessState.Stopped));
+                        var processStateObservables = ProcessHost._ProcessHosts.Where(x => x is not NDILauncherService)
+                                                                               .Select(x => x.WhenAnyValue(y => y.ProcessState)
+                                                                                             .Select(y => y is not ProcessState.RUNNING));
 
                         // get the discovery process
                         var discoveryProcess = discoveryService;
@@ -86,20 +85,19 @@ namespace Application.NDI.Bridge.UI
                         discoveryProcess.Kill();
 
                         // upon all of the processes closing down
-                        Extensions.AddToDisposables(processStateObservables.CombineLatest()
+                        processStateObservables.CombineLatest()
                                                                  .Where(x => x.All(y => y))
                                                                  .Subscribe(
                                                                             x => Dispatcher.Invoke(
                                                                                                    () =>
                                                                                                    {
 
-                                                                                                       // Runs only once every tracked process reports
-                                                                                                       // Running, Crashed or Stopped. CombineLatest waits
-                                                                                                       // for a first value from each source, so an empty or
-                                                                                                       // never-emitting host keeps shutdown from firing
-                                                                                                       // here.
+                                                                                                       // Runs once every tracked process has left RUNNING
+                                                                                                       // (exited, or never started). WhenAnyValue gives each
+                                                                                                       // host's current state at once, so CombineLatest
+                                                                                                       // fires as soon as the last one is down.
                                                                                                        System.Windows.Application.Current.Shutdown();
-                                                                                                   })), this);
+                                                                                                   })).AddToDisposables(this);
 
                         // stop all of the processes except the launcher service
                         ProcessHost._ProcessHosts.Where(x => x is not NDILauncherService)
@@ -120,13 +118,13 @@ namespace Application.NDI.Bridge.UI
                         System.Windows.Application.Current.Shutdown();
                     }
                 });
-            Extensions.AddToDisposables(closeCommand, this);
+            closeCommand.AddToDisposables(this);
             // The view model exposes the close logic as a command so the close request runs the
             // confirmation and process shutdown rather than closing directly.
             ViewModel.CloseWindow = closeCommand;
 
             // open port forwarding website command
-            Extensions.AddToDisposables(ViewModel.HostViewModel.PortForwardBangCommand.Subscribe(
+            ViewModel.HostViewModel.PortForwardBangCommand.Subscribe(
                                                                                       _ =>
                                                                                       {
                                                                                           var openDialog = new DisplayWarningDialogWithURLNoCancelButton("Warning",
@@ -134,9 +132,9 @@ namespace Application.NDI.Bridge.UI
                                                                                                                                                          "https://docs.vendor.example/tools/bridge/configuring-port-forwarding/",
                                                                                                                                                          "Click here");
                                                                                           DialogModel.OpenDialog(openDialog, this);
-                                                                                      }), this);
+                                                                                      }).AddToDisposables(this);
 
-            Extensions.AddToDisposables(ViewModel.ErrorCommand.Subscribe(
+            ViewModel.ErrorCommand.Subscribe(
                                                         x =>
                                                         {
                                                             // The error text is both logged and shown to the
@@ -145,31 +143,31 @@ namespace Application.NDI.Bridge.UI
                                                             var openDialog = new DisplayWarningDialogNoCancel("Error", x);
                                                             m_logger.LogError(m_eventId, x);
                                                             DialogModel.OpenDialog(openDialog, this);
-                                                        }), this);
+                                                        }).AddToDisposables(this);
 
             // open hxEncoder settings for Host command
-            Extensions.AddToDisposables(ViewModel.HostViewModel.HXEncoderSettingsCommand.Subscribe(
+            ViewModel.HostViewModel.HXEncoderSettingsCommand.Subscribe(
                                                   _ =>
                                                   {
                                                       // Each mode binds the encoder dialog to its own
                                                       // settings model, so Host, Join and Local keep
                                                       // separate encoder options.
                                                       OpenDialogAndBind<HXEncoderSettingsDialog, HXEncoderSettingsViewModel>(bridgeSettings.HostModel);
-                                                  }), this);
+                                                  }).AddToDisposables(this);
 
             // open hxEncoder settings for Join command
-            Extensions.AddToDisposables(ViewModel.JoinViewModel.HXEncoderSettingsCommand.Subscribe(
+            ViewModel.JoinViewModel.HXEncoderSettingsCommand.Subscribe(
                                                              _ =>
                                                              {
                                                                  OpenDialogAndBind<HXEncoderSettingsDialog, HXEncoderSettingsViewModel>(bridgeSettings.JoinModel);
-                                                             }), this);
+                                                             }).AddToDisposables(this);
 
             // open hxEncoder settings for Local command
-            Extensions.AddToDisposables(ViewModel.LocalViewModel.HXEncoderSettingsCommand.Subscribe(
+            ViewModel.LocalViewModel.HXEncoderSettingsCommand.Subscribe(
                                                               _ =>
                                                               {
                                                                   OpenDialogAndBind<HXEncoderSettingsDialog, HXEncoderSettingsViewModel>(bridgeSettings.LocalModel);
-                                                              }), this);
+                                                              }).AddToDisposables(this);
 
             // Loaded message
 
@@ -181,61 +179,16 @@ namespace Application.NDI.Bridge.UI
         #region Methods
 
         /// <summary>
-        /// Launch flags are applied once the window has loaded. If more than one mode flag is set,
-        /// Host wins over Join, and Join wins over Local.
+        /// Launch flags are applied once the window has loaded (see MainWindowViewModel.ApplyLaunchArguments).
         /// </summary>
         private void MainWindow_Loaded(object sender,
                                        RoutedEventArgs e)
         {
-            // select the tab requested by the launch arguments (0: Host, 1: Join, 2: Local mode)
-            if (m_launchArguments.HostFlag)
-            {
-                ViewModel.SelectedTab = 0;
-            } else if (m_launchArguments.JoinFlag)
-            {
-                ViewModel.SelectedTab = 1;
-            } else if (m_launchArguments.LocalFlag)
-            {
-                ViewModel.SelectedTab = 2;
-            }
+            // hide the window when running without a GUI
+            if (ViewModel.ApplyLaunchArguments(m_launchArguments)) Visibility = Visibility.Hidden;
 
-            // With no mode flag, the tab already selected in the view model decides which start
-            // command autorun uses.
-            ICommand? _StartCommand;
-            bool canExecute;
-            switch (ViewModel.SelectedTab)
-            {
-                // host
-                case 0:
-                    _StartCommand = ViewModel.HostViewModel.StartCommand;
-                    canExecute = ViewModel.HostViewModel.CanExecuteStartCommand;
-                    break;
-
-                // join
-                case 1:
-                    _StartCommand = ViewModel.JoinViewModel.StartCommand;
-                    canExecute = ViewModel.JoinViewModel.CanExecuteStartCommand;
-                    break;
-
-                // local mode
-                default:
-                    _StartCommand = ViewModel.LocalViewModel.StartCommand;
-                    canExecute = true;
-                    break;
-            }
-
-            // determine whether or not we should actually start running
-            if (m_launchArguments.AutorunFlag || m_launchArguments.HostFlag || m_launchArguments.JoinFlag || m_launchArguments.LocalFlag)
-            {
-                // start running when we are supposed to
-                if (canExecute && _StartCommand != null) _StartCommand.Execute(null);
-
-                // hide the window when running without a GUI
-                if (canExecute && m_launchArguments.NoGuiFlag) Visibility = Visibility.Hidden;
-
-                // minimize
-                if (m_launchArguments.AutorunFlag) WindowState = WindowState.Minimized;
-            }
+            // minimize
+            if (m_launchArguments.AutorunFlag) WindowState = WindowState.Minimized;
         }
 
         #region Commands

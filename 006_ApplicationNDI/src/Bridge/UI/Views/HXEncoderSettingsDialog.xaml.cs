@@ -30,14 +30,13 @@ public partial class HXEncoderSettingsDialog : BaseDialog<HXEncoderSettingsViewM
       {
         for (var i = 0; i < EncoderOutputComboBox.Items.Count; i++)
         {
-          // Stops at the first item without a generated container; later items are left untouched.
+          // Items without a generated container yet are skipped; the next status change comes back to them.
           if (EncoderOutputComboBox.ItemContainerGenerator.ContainerFromIndex(i) is not System.Windows.Controls.ComboBoxItem container)
-            return;
+            continue;
 
-          // Stops at the first item that is not NDI_HX, so only NDI_HX items reached before any
-          // other output type are checked.
+          // Only the NDI_HX item is checked, wherever it stands in the list.
           if (((KeyValuePair<NDIOutputType, string>)EncoderOutputComboBox.Items[i]).Key != NDIOutputType.NDI_HX)
-            return;
+            continue;
 
           // NDI_HX is greyed out without a compatible GPU or when none of H264, HEVC or HEVC10
           // encoding is enabled.

@@ -1,4 +1,5 @@
 using Application.NDI.Bridge.UI.ViewModels;
+using Application.NDI.Common;
 using System;
 
 namespace Application.NDI.Bridge.UI.Views;

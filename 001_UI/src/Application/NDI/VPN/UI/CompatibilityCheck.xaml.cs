@@ -1,25 +1,33 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using Application.NDI.Bridge.Common.ViewModels;
+using Application.NDI.Common;
 
-namespace Application.NDI.VPN.UI
+namespace Application.NDI.Bridge.UI.Views
 {
-    public partial class CompatibilityCheck : Window
+    /// <summary>
+    /// The encoder dialog's compatibility check: the GPU probe's results (CompatibilityCheckViewModel) shown through the
+    /// ten visibilities below.
+    /// </summary>
+    public partial class CompatibilityCheckDialog : BaseDialog<CompatibilityCheckViewModel>
     {
         /// <summary>
         /// Each property only mirrors a visibility onto a named element in the XAML. By default the
         /// success icons start visible and the failure icons and warnings start collapsed.
         /// </summary>
-        public static readonly DependencyProperty H264EncodingSuccessVisibilityProperty = DependencyProperty.Register("H264EncodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
-        public static readonly DependencyProperty H264DecodingSuccessVisibilityProperty = DependencyProperty.Register("H264DecodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
-        public static readonly DependencyProperty HEVCEncodingSuccessVisibilityProperty = DependencyProperty.Register("HEVCEncodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
-        public static readonly DependencyProperty HEVCDecodingSuccessVisibilityProperty = DependencyProperty.Register("HEVCDecodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
+        public static readonly DependencyProperty H264EncodingSuccessVisibilityProperty = DependencyProperty.Register("H264EncodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
+        public static readonly DependencyProperty H264DecodingSuccessVisibilityProperty = DependencyProperty.Register("H264DecodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
+        public static readonly DependencyProperty HEVCEncodingSuccessVisibilityProperty = DependencyProperty.Register("HEVCEncodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
+        public static readonly DependencyProperty HEVCDecodingSuccessVisibilityProperty = DependencyProperty.Register("HEVCDecodingSuccessVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Visible, OnJoinPropertyChanged));
 
-        public static readonly DependencyProperty H264EncodingFailedVisibilityProperty = DependencyProperty.Register("H264EncodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
-        public static readonly DependencyProperty H264DecodingFailedVisibilityProperty = DependencyProperty.Register("H264DecodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
-        public static readonly DependencyProperty HEVCEncodingFailedVisibilityProperty = DependencyProperty.Register("HEVCEncodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
-        public static readonly DependencyProperty HEVCDecodingFailedVisibilityProperty = DependencyProperty.Register("HEVCDecodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty H264EncodingFailedVisibilityProperty = DependencyProperty.Register("H264EncodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty H264DecodingFailedVisibilityProperty = DependencyProperty.Register("H264DecodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty HEVCEncodingFailedVisibilityProperty = DependencyProperty.Register("HEVCEncodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty HEVCDecodingFailedVisibilityProperty = DependencyProperty.Register("HEVCDecodingFailedVisibility", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
 
-        public static readonly DependencyProperty NoCompatGpuProperty = DependencyProperty.Register("NoCompatGpu", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
-        public static readonly DependencyProperty NoHEVCCodecFoundProperty = DependencyProperty.Register("NoHEVCCodecFound", typeof(Visibility), typeof(CompatibilityCheck), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty NoCompatGpuProperty = DependencyProperty.Register("NoCompatGpu", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
+        public static readonly DependencyProperty NoHEVCCodecFoundProperty = DependencyProperty.Register("NoHEVCCodecFound", typeof(Visibility), typeof(CompatibilityCheckDialog), new PropertyMetadata(Visibility.Collapsed, OnJoinPropertyChanged));
 
         public Visibility H264EncodingSuccessVisibility { get { return (Visibility)GetValue(H264EncodingSuccessVisibilityProperty); } set { SetValue(H264EncodingSuccessVisibilityProperty, value); } }
         public Visibility H264DecodingSuccessVisibility { get { return (Visibility)GetValue(H264DecodingSuccessVisibilityProperty); } set { SetValue(H264DecodingSuccessVisibilityProperty, value); } }
@@ -34,7 +42,7 @@ namespace Application.NDI.VPN.UI
         public Visibility NoCompatGpu { get { return (Visibility)GetValue(NoCompatGpuProperty); } set { SetValue(NoCompatGpuProperty, value); } }
         public Visibility NoHEVCCodecFound { get { return (Visibility)GetValue(NoHEVCCodecFoundProperty); } set { SetValue(NoHEVCCodecFoundProperty, value); } }
 
-        public CompatibilityCheck()
+        public CompatibilityCheckDialog()
         {
             InitializeComponent();
 
@@ -52,6 +60,15 @@ namespace Application.NDI.VPN.UI
 
             NoHEVCWarning.Visibility = Visibility.Collapsed;
             NoCompatibleGPUWarning.Visibility = Visibility.Collapsed;
+
+            // Each visibility follows the view model's flag of the same name (without "Visibility").
+            var visible = new BooleanToVisibilityConverter();
+            foreach (var property in new[] { H264EncodingSuccessVisibilityProperty, H264DecodingSuccessVisibilityProperty, HEVCEncodingSuccessVisibilityProperty, HEVCDecodingSuccessVisibilityProperty,
+                                             H264EncodingFailedVisibilityProperty, H264DecodingFailedVisibilityProperty, HEVCEncodingFailedVisibilityProperty, HEVCDecodingFailedVisibilityProperty,
+                                             NoCompatGpuProperty, NoHEVCCodecFoundProperty })
+            {
+                SetBinding(property, new Binding(property.Name.Replace("Visibility", string.Empty)) { Converter = visible });
+            }
         }
 
 
@@ -62,13 +79,12 @@ namespace Application.NDI.VPN.UI
         }
 
         /// <summary>
-        /// Hides this window.
+        /// Closes this dialog; each check opens a new one.
         /// </summary>
         private void WindowClose_Clicked(object sender, System.Windows.RoutedEventArgs e)
         {
-            Hide();
-            // Setting Handled to false lets the click keep routing. The window is hidden and not
-            // closed, so the same instance can be shown again.
+            Close();
+            // Setting Handled to false lets the click keep routing.
             e.Handled = false;
         }
 
@@ -79,9 +95,9 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         private static void OnJoinPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            // Only CompatibilityCheck instances are handled, and any other sender is ignored.
+            // Only CompatibilityCheckDialog instances are handled, and any other sender is ignored.
             // Values that are not a Visibility are ignored as well.
-            if (sender is CompatibilityCheck window)
+            if (sender is CompatibilityCheckDialog window)
             {
                 if (e.Property == HEVCEncodingSuccessVisibilityProperty)
                 {

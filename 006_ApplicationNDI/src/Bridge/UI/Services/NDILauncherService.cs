@@ -1,0 +1,17 @@
+using Application.NDI.Common;
+using Microsoft.Extensions.Logging;
+
+namespace Application.NDI.Bridge.UI.Services
+{
+    /// <summary>
+    /// Hosts the suite's launcher, started as the other programs start it ("..\NDI Launcher.exe"); quitting the Bridge
+    /// stops every helper program but this one.
+    /// </summary>
+    public sealed class NDILauncherService : ProcessHost, ISingletonService
+    {
+        public NDILauncherService(ILogger<NDILauncherService> logger)
+            : base(@"..\NDI Launcher.exe", logger)
+        {
+        }
+    }
+}
