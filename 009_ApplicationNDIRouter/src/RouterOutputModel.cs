@@ -49,7 +49,7 @@ namespace Application.NDI.Router
             }
         }
 
-        /// <summary>The input routed to this output (after a load, a copy of the list's input of the same Index).</summary>
+        /// <summary>The input routed to this output (after a load, the loaded input button itself: Serializer keeps references).</summary>
         public RouterInputModel RouterInputModel { get => _routerInputModel; set => Set(ref _routerInputModel, value); }
 
         /// <summary>The full name of the source routed now.</summary>

@@ -1,5 +1,5 @@
 // STAND-IN for the NDI runtime's find functions (see NDIlib.cs): a finder lists the sources announced in this
-// process (by senders and routings) that share one of its groups.
+// process (by senders and routings) in the "public" group, the group a finder looks in when none is given.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -18,15 +18,11 @@ namespace NewTek
             /// <summary>Whether sources of this machine are listed.</summary>
             [MarshalAs(UnmanagedType.U1)]
             public bool show_local_sources;
-
-            /// <summary>The groups to look in, comma separated UTF-8 (zero: "public").</summary>
-            public IntPtr p_groups;
         }
 
         private sealed class Finder
         {
             public bool ShowLocalSources;
-            public string Groups;
             public IntPtr Sources;
             public readonly List<IntPtr> Strings = new List<IntPtr>();
         }
@@ -34,7 +30,7 @@ namespace NewTek
         /// <summary>Creates a finder; returns its instance handle.</summary>
         public static IntPtr find_create_v2(ref find_create_t p_create_settings)
         {
-            var finder = new Finder { ShowLocalSources = p_create_settings.show_local_sources, Groups = Utf8ToString(p_create_settings.p_groups) };
+            var finder = new Finder { ShowLocalSources = p_create_settings.show_local_sources };
             var instance = new IntPtr(Interlocked.Increment(ref _lastInstance));
             lock (Finders)
                 Finders[instance] = finder;
@@ -54,7 +50,7 @@ namespace NewTek
             {
                 Free(finder);
                 // Every announced source is on this machine, so a finder that hides local sources sees none.
-                var names = finder.ShowLocalSources ? AnnouncedSources(finder.Groups) : new List<string>();
+                var names = finder.ShowLocalSources ? AnnouncedSources() : new List<string>();
                 var size = Marshal.SizeOf<source_t>();
                 finder.Sources = Marshal.AllocHGlobal(Math.Max(1, names.Count) * size);
                 for (int i = 0; i < names.Count; i++)

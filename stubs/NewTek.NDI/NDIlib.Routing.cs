@@ -15,12 +15,11 @@ namespace NewTek
         // Routing instance -> full name of the source it routes (null: none yet).
         private static readonly Dictionary<IntPtr, string> Routings = new Dictionary<IntPtr, string>();
 
-        /// <summary>Settings of a new routing: its name and groups (UTF-8, groups 0: public).</summary>
+        /// <summary>Settings of a new routing: its name (UTF-8).</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct routing_create_t
         {
             public IntPtr p_ndi_name;
-            public IntPtr p_groups;
         }
 
         /// <summary>Creates a routing announced under its name; returns its instance handle (zero without a name).</summary>
@@ -29,7 +28,7 @@ namespace NewTek
             var name = Utf8ToString(p_create_settings.p_ndi_name);
             if (string.IsNullOrEmpty(name))
                 return IntPtr.Zero;
-            var instance = Announce(name, Utf8ToString(p_create_settings.p_groups));
+            var instance = Announce(name, null);
             lock (Routings)
                 Routings[instance] = null;
             return instance;

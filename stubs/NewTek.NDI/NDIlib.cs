@@ -44,12 +44,11 @@ namespace NewTek
                 return Announced.Remove(instance);
         }
 
-        /// <summary>The full names of the announced sources that share a group with <paramref name="groups"/> (null: "public").</summary>
-        internal static List<string> AnnouncedSources(string groups)
+        /// <summary>The full names of the announced sources in the "public" group, where a finder given no groups looks.</summary>
+        internal static List<string> AnnouncedSources()
         {
-            var wanted = Split(string.IsNullOrEmpty(groups) ? "public" : groups);
             lock (AnnouncedLock)
-                return Announced.Values.Where(s => Split(s.Groups).Overlaps(wanted)).Select(s => s.FullName).ToList();
+                return Announced.Values.Where(s => Split(s.Groups).Contains("public")).Select(s => s.FullName).ToList();
         }
 
         private static HashSet<string> Split(string groups) =>

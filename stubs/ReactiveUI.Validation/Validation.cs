@@ -17,9 +17,8 @@ namespace ReactiveUI.Validation.Helpers
         private readonly IDisposable m_subscription;
         private bool m_isValid = true;
 
-        internal ValidationHelper(IObservable<bool> isValid, string message)
+        internal ValidationHelper(IObservable<bool> isValid)
         {
-            Message = message;
             m_subscription = isValid.Subscribe(x => IsValid = x);
         }
 
@@ -28,8 +27,6 @@ namespace ReactiveUI.Validation.Helpers
             get => m_isValid;
             private set => this.RaiseAndSetIfChanged(ref m_isValid, value);
         }
-
-        public string Message { get; }
 
         public void Dispose() => m_subscription.Dispose();
     }
@@ -90,7 +87,7 @@ namespace ReactiveUI.Validation.Extensions
             Expression<Func<TViewModel, TProperty>> property, IObservable<bool> isValid, string message)
             where TViewModel : IValidatableViewModel
         {
-            var rule = new ValidationHelper(isValid, message);
+            var rule = new ValidationHelper(isValid);
             viewModel.ValidationContext.Add(rule);
             return rule;
         }

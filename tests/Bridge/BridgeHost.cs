@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Services;
 using Application.NDI.Common;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,6 +19,8 @@ namespace Tests.Bridge
         {
             ApplicationSettings.SettingsFolder = Path.Combine(Path.GetTempPath(), "BridgeTests-" + Guid.NewGuid().ToString("N"));
             NDIApplication.Build();
+            // The port test's public-address fallback asks this machine, where nothing answers, not the code's service.
+            Get<BridgeSettings>().FallbackIPResolutionService = $"http://127.0.0.1:{FreePort()}/ipcheck";
             // As at the program's start, the GPU probe runs before any window asks for its results.
             Until(() => Get<ProxyHXTestService>().TestCompleted).Wait();
         }

@@ -127,14 +127,10 @@ namespace Tests.Bridge
         public void ANewKeyHasTheLengthAndSymbolsAskedFor()
         {
             var host = Get<HostViewModel>();
-            host.ResetEncryptionCommand.Execute().Subscribe();
-            var key = host.EncryptionKey;
+            var keys = Enumerable.Range(0, 20).Select(_ => { host.ResetEncryptionCommand.Execute().Subscribe(); return host.EncryptionKey; }).ToList();
 
-            Assert.Equal(16, key.Length);
-            Assert.True(key.Count(x => !char.IsLetterOrDigit(x)) >= 4, key);
-            Assert.DoesNotContain(key, char.IsWhiteSpace);
-            host.ResetEncryptionCommand.Execute().Subscribe();
-            Assert.NotEqual(key, host.EncryptionKey);
+            Assert.All(keys, key => Assert.True(key.Length == 16 && key.Count(x => !char.IsLetterOrDigit(x)) >= 4 && !key.Any(char.IsWhiteSpace), key));
+            Assert.Equal(20, keys.Distinct().Count());
         }
 
         [Fact]

@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.ViewModels;
 using Application.NDI.Bridge.UI.Services;
 using Application.NDI.Bridge.UI.ViewModels;
+using Application.NDI.Common;
 using Application.NDI.Common.Services;
 using Xunit;
 using static Tests.Bridge.BridgeHost;
@@ -78,6 +80,19 @@ namespace Tests.Bridge
             var saved = ReadSettingsFile("bridge_settings.json");
             Assert.Equal(1, (int)saved["SelectedTab"]);
             Assert.Equal("Site C", (string)saved["JoinModel"]["BridgeName"]);
+        }
+
+        [Fact]
+        public async Task HelpStartsTheLauncher()
+        {
+            using var window = Get<MainWindowViewModel>();
+            var launcher = Get<NDILauncherService>();
+            // No launcher is installed beside the tests (a Test Patterns test puts one there for a moment): the start is
+            // tried and the launcher's host ends as exited.
+            Assert.True(await Until(() => !File.Exists(Path.Combine(AppContext.BaseDirectory, @"..\NDI Launcher.exe"))));
+
+            window.OpenHelp.Execute().Subscribe();
+            Assert.True(await Until(() => launcher.ProcessState == ProcessState.EXITED));
         }
 
         [Fact]

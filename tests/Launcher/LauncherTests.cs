@@ -18,6 +18,9 @@ namespace Tests.Launcher
 
             Assert.Contains("router", ids);
             Assert.All(ids, id => Assert.True(NdiApp.IdToAppDict.ContainsKey(id), id));
+            // The suite's own programs are started under their assembly names (built beside these tests).
+            Assert.All(new[] { "bridge", "router", "testpatterns", "remote" }, id => Assert.True(File.Exists(
+                Path.Combine(AppContext.BaseDirectory, Path.ChangeExtension(Path.GetFileName(NdiApp.IdToAppDict[id].ExePath), ".dll"))), id));
         }
 
         [Fact]

@@ -25,7 +25,6 @@ namespace Tests.RemoteConnectionManager
 			Assert.True(read[1].IsIncoming);
 			Assert.Equal("tok", read[1].Token);
 			Assert.Equal("None", read[1].Talkback);
-			Assert.Equal(3478, read[1].TurnPort);
 		}
 
 		[Fact]

@@ -28,7 +28,6 @@ namespace Framework.UI
         {
             var shownModel = (DialogModel)model.Clone();
             var view = (Window)FindViewConstructor(shownModel.GetType()).Invoke(new object[] { shownModel });
-            view.DataContext = shownModel;
             if (owner != null && owner.IsVisible)
             {
                 view.Owner = owner;

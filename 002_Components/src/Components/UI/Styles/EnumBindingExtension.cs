@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Markup;
@@ -9,19 +8,16 @@ using System.Windows.Markup;
 namespace Components.UI.Styles
 {
     /// <summary>
-    /// {EnumBinding {x:Type T}, Path=Member}: the value of the member of T (an enum value gives its number),
-    /// converted to the type of the property it is set on.
+    /// {EnumBinding {x:Type T}, Path=Member}: the number of the member of the enum T, converted to the type of the
+    /// property it is set on.
     /// </summary>
     public class EnumBindingExtension : MarkupExtension
     {
-        public EnumBindingExtension() { }
-
         public EnumBindingExtension(Type type)
         {
             Type = type;
         }
 
-        [ConstructorArgument("type")]
         public Type Type { get; set; }
 
         public string Path { get; set; }
@@ -35,32 +31,22 @@ namespace Components.UI.Styles
         }
 
         /// <summary>
-        /// The value of the static member (enum value, field or property) named <paramref name="name"/> of <paramref name="type"/>.
+        /// The number of the member named <paramref name="name"/> of the enum <paramref name="type"/>.
         /// </summary>
         private static object ReadMember(Type type, string name)
         {
-            if (type.IsEnum)
-                return Convert.ChangeType(Enum.Parse(type, name), Enum.GetUnderlyingType(type));
-            var field = type.GetField(name, BindingFlags.Public | BindingFlags.Static);
-            if (field != null)
-                return field.GetValue(null);
-            var property = type.GetProperty(name, BindingFlags.Public | BindingFlags.Static)
-                           ?? throw new ArgumentException(type.Name + " has no member " + name);
-            return property.GetValue(null);
+            return Convert.ChangeType(Enum.Parse(type, name), Enum.GetUnderlyingType(type));
         }
 
         /// <summary>
-        /// The value in the type the target property wants; unchanged where that type is unknown or already fits.
+        /// The value in the type the target property wants (a number or a GridLength); unchanged where that type is unknown.
         /// </summary>
         private static object ConvertTo(object value, Type targetType)
         {
-            if (targetType == null || targetType == typeof(object) || targetType.IsInstanceOfType(value))
+            if (targetType == null || targetType == typeof(object))
                 return value;
             if (targetType == typeof(GridLength))
                 return new GridLength(Convert.ToDouble(value));
-            var converter = TypeDescriptor.GetConverter(targetType);
-            if (converter.CanConvertFrom(value.GetType()))
-                return converter.ConvertFrom(value);
             return Convert.ChangeType(value, targetType);
         }
     }

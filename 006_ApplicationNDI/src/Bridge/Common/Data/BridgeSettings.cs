@@ -27,6 +27,8 @@ namespace Application.NDI.Bridge.Common.Data
         public bool IsNotFirstRun { get; set; }
         [Reactive]
         public bool ShowCompatibilityCheck { get; set; }
+        /// <summary>Where the port test asks for the public address when its probe cannot tell; none: the code's own service.</summary>
+        public string FallbackIPResolutionService { get; set; }
 
         public override string GetSettingsFileName()
         {

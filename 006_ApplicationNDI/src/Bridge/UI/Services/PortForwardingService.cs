@@ -1,3 +1,4 @@
+using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Common;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
@@ -32,11 +33,13 @@ namespace Application.NDI.Bridge.Common.Services
 
         readonly ILogger<PortForwardingService> m_logger;
         readonly IDisposable m_ipResolutionFailureHandle;
+        readonly BridgeSettings m_settings;
 
-        public PortForwardingService(ILogger<PortForwardingService> logger)
+        public PortForwardingService(ILogger<PortForwardingService> logger, BridgeSettings settings)
             : base("Application.NDI.Public.x64.exe")
         {
             m_logger = logger;
+            m_settings = settings;
 
             this.WhenAnyValue(x => x.ProcessState)
                 .Subscribe(x => logger.LogInformation($"[{ProcessName}] {x}"))
@@ -120,7 +123,7 @@ namespace Application.NDI.Bridge.Common.Services
         {
             try
             {
-                var httpWebRequest = (HttpWebRequest)WebRequest.Create(FALLBACK_IP_RESOLUTION_SERVICE);
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(m_settings.FallbackIPResolutionService ?? FALLBACK_IP_RESOLUTION_SERVICE);
                 using (var response = (HttpWebResponse)await httpWebRequest.GetResponseAsync())
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream))

@@ -14,7 +14,7 @@ namespace Application.NDI.Bridge.UI.ViewModels
     /// <summary>
     /// The main window's three tabs (0: Host, 1: Join, 2: Local). Each tab starts from its model in BridgeSettings and
     /// writes its changes back into it, since the tunnel reads the tab and ProxyHX the model; the selected tab is kept
-    /// in BridgeSettings too. The tabs' errors go on to this ErrorCommand, which the window shows.
+    /// in BridgeSettings too. The tabs' errors go on to this ErrorCommand, which the window shows. Help starts the launcher.
     /// </summary>
     public class MainWindowViewModel : BaseWindowViewModel
     {
@@ -31,7 +31,7 @@ namespace Application.NDI.Bridge.UI.ViewModels
         [Reactive]
         public bool IsRunningAggregate { get; set; }
 
-        public MainWindowViewModel(HostViewModel hostViewModel, ConnectionViewModel joinViewModel, LocalViewModel localViewModel, BridgeSettings settings)
+        public MainWindowViewModel(HostViewModel hostViewModel, ConnectionViewModel joinViewModel, LocalViewModel localViewModel, BridgeSettings settings, NDILauncherService launcher)
         {
             HostViewModel = hostViewModel;
             JoinViewModel = joinViewModel;
@@ -52,6 +52,8 @@ namespace Application.NDI.Bridge.UI.ViewModels
             hostViewModel.ErrorCommand.Merge(joinViewModel.ErrorCommand).Merge(localViewModel.ErrorCommand)
                 .Subscribe(x => ErrorCommand.Execute(x).Subscribe())
                 .AddToDisposables(this);
+
+            OpenHelp.Subscribe(_ => launcher.LaunchAsync()).AddToDisposables(this);
         }
 
         /// <summary>

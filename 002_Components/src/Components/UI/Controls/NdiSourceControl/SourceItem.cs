@@ -10,6 +10,11 @@ namespace Components.UI.Controls.NdiSourceControl
         /// </summary>
         public string FullName { get; set; }
 
+        // A source is known by its full name, so an item restored from settings selects the listed item of that source.
+        public override bool Equals(object obj) => obj is SourceItem other && other.FullName == FullName;
+
+        public override int GetHashCode() => FullName?.GetHashCode() ?? 0;
+
         public override string ToString()
         {
             return string.IsNullOrEmpty(FullName) ? "None" : FullName;
