@@ -1,7 +1,7 @@
 // STAND-INS for the helper programs that the NDI programs start: host programs (a discovery server, a transcoder, a
-// network tunnel, a public-address probe) that cannot be had here. One program serves them all: it is placed into a
-// program's output folder under each file name that program starts (HelperPrograms.targets) and picks the stand-in by
-// the name it was started under. Each prints only the lines its caller parses, computed from what it really does, and
+// network tunnel, a public-address probe, a remote connection, a video monitor) that cannot be had here. One program
+// serves them all: it is placed into a program's output folder under each file name that program starts
+// (HelperPrograms.targets; Studio Monitor into its own folder) and picks the stand-in by the name it was started under. Each prints only the lines its caller parses, computed from what it really does, and
 // reads "key value" lines on its standard input; the input closing is the request to stop.
 // To serve one more name: one case below and one file with its Run method.
 using System;
@@ -21,6 +21,7 @@ namespace HelperPrograms
                 case "Application.NDI.Bridge.x64": return Tunnel.Run(args);
                 case "Application.NDI.Public.x64": return PublicAddress.Run(args);
                 case "Application.NDI.Remote.x64": return RemoteConnection.Run(args);
+                case "Application.Network.StudioMonitor.x64": return StudioMonitor.Run(args);
                 default:
                     Console.Error.WriteLine($"No helper program is named \"{name}\".");
                     return 1;

@@ -1,5 +1,5 @@
-// STAND-IN for the NDI runtime's find functions (see NDIlib.cs): a finder lists the sources announced in this
-// process (by senders and routings) in the "public" group, the group a finder looks in when none is given.
+// STAND-IN for the NDI runtime's find functions (see NDIlib.cs): a finder lists the sources announced on this
+// machine (by senders and routings of any process) in the "public" group, the group a finder looks in when none is given.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -1,5 +1,5 @@
-// STAND-IN for the NDI runtime's routing functions (see NDIlib.cs): a routing created under a name is announced in this
-// process's source list, so the find functions list it as "MACHINE (NAME)"; a change records the source it routes (no
+// STAND-IN for the NDI runtime's routing functions (see NDIlib.cs): a routing created under a name is announced in the
+// machine's source list, so the find functions list it as "MACHINE (NAME)"; a change records the source it routes (no
 // video is forwarded); destroying it withdraws it.
 using System;
 using System.Collections.Generic;

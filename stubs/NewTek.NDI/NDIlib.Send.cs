@@ -1,5 +1,5 @@
-// STAND-IN for the NDI runtime's library and send functions (see NDIlib.cs): a sender announces its name in this
-// process's source list, so the find functions list it, and withdraws it when destroyed. Video frames go nowhere;
+// STAND-IN for the NDI runtime's library and send functions (see NDIlib.cs): a sender announces its name in the
+// machine's source list, so the find functions list it, and withdraws it when destroyed. Video frames go nowhere;
 // an audio send blocks for the frame's duration, as a sender created with clock_audio does.
 using System;
 using System.Threading;

@@ -1,10 +1,14 @@
 // STAND-IN for the NDI runtime library and its managed wrapper (namespace NewTek), which cannot be had here.
-// It is managed and in-process: a source announced by a sender or a routing created in this process under a name
-// is what the find functions list, as "MACHINE (NAME)". No network traffic and no canned names.
+// It is managed and runs in each process that uses it; the announcement list is shared by all processes of the
+// machine: a source announced by a sender or a routing under a name is one small file in a folder under the temp
+// path (the announcing process's id, its groups, its full name "MACHINE (NAME)"), deleted when it is withdrawn.
+// The find functions list the files whose process is still alive. No network traffic and no canned names.
 // This file holds the shared announcement list and the source struct; the find, send and routing functions are
 // in the other NDIlib.*.cs files of this folder (one partial class).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -13,8 +17,7 @@ namespace NewTek
 {
     public static partial class NDIlib
     {
-        private static readonly object AnnouncedLock = new object();
-        private static readonly Dictionary<IntPtr, (string FullName, string Groups)> Announced = new Dictionary<IntPtr, (string, string)>();
+        private static readonly string AnnouncedFolder = Path.Combine(Path.GetTempPath(), "NewTek.NDI.Sources");
         private static long _lastInstance;
 
         /// <summary>A source as the runtime describes it: its full name and its address (UTF-8 strings).</summary>
@@ -32,23 +35,61 @@ namespace NewTek
         internal static IntPtr Announce(string name, string groups)
         {
             var instance = new IntPtr(Interlocked.Increment(ref _lastInstance));
-            lock (AnnouncedLock)
-                Announced[instance] = ($"{MachineName} ({name})", string.IsNullOrEmpty(groups) ? "public" : groups);
+            Directory.CreateDirectory(AnnouncedFolder);
+            // Written aside and moved in, so a finder never reads half a file.
+            var written = SourceFile(instance) + ".tmp";
+            File.WriteAllLines(written, new[] { Environment.ProcessId.ToString(), string.IsNullOrEmpty(groups) ? "public" : groups, $"{MachineName} ({name})" });
+            File.Move(written, SourceFile(instance));
             return instance;
         }
+
+        private static string SourceFile(IntPtr instance) => Path.Combine(AnnouncedFolder, $"{Environment.ProcessId}-{instance}.source");
 
         /// <summary>Withdraws the source of the instance; false when it was not announced.</summary>
         internal static bool Withdraw(IntPtr instance)
         {
-            lock (AnnouncedLock)
-                return Announced.Remove(instance);
+            if (!File.Exists(SourceFile(instance)))
+                return false;
+            File.Delete(SourceFile(instance));
+            return true;
         }
 
-        /// <summary>The full names of the announced sources in the "public" group, where a finder given no groups looks.</summary>
+        /// <summary>
+        /// The full names of the sources announced on this machine in the "public" group, where a finder given no groups
+        /// looks; the files of processes that have ended are deleted.
+        /// </summary>
         internal static List<string> AnnouncedSources()
         {
-            lock (AnnouncedLock)
-                return Announced.Values.Where(s => Split(s.Groups).Contains("public")).Select(s => s.FullName).ToList();
+            var names = new List<string>();
+            foreach (var file in Directory.Exists(AnnouncedFolder) ? Directory.GetFiles(AnnouncedFolder, "*.source") : Array.Empty<string>())
+            {
+                try
+                {
+                    var lines = File.ReadAllLines(file);
+                    if (!IsRunning(int.Parse(lines[0])))
+                        File.Delete(file);
+                    else if (Split(lines[1]).Contains("public"))
+                        names.Add(lines[2]);
+                }
+                catch (IOException)
+                {
+                    // Withdrawn while it was read.
+                }
+            }
+            return names;
+        }
+
+        private static bool IsRunning(int processId)
+        {
+            try
+            {
+                using var process = Process.GetProcessById(processId);
+                return !process.HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         private static HashSet<string> Split(string groups) =>

@@ -1,6 +1,6 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Components.UI.Controls;
@@ -14,31 +14,33 @@ namespace Tests.Components
     public class ComponentsTests
     {
         [Fact]
-        public void NdiSourceControllerListsASendersSourceAndDropsItWhenDestroyed()
+        public void NdiSourceControllerListsASenderOfAnotherProcessAndDropsItWhenThatProcessEnds()
         {
             var name = "Talkback " + Guid.NewGuid();
             SourceItem added = null;
             EventHandler<System.Collections.Generic.List<SourceItem>> onAdded = (s, items) => added ??= items.FirstOrDefault(i => i.FullName.EndsWith($" ({name})"));
             NdiSourceController.SourcesAdded += onAdded;
+            // This test program run as "announce <name>" (tests/Program.cs): a sender in another process.
+            var info = new ProcessStartInfo("dotnet", $"\"{typeof(ComponentsTests).Assembly.Location}\" announce \"{name}\"") { RedirectStandardOutput = true };
+            using var sender = Process.Start(info);
             try
             {
-                var utf8Name = Marshal.StringToCoTaskMemUTF8(name);
-                var settings = new NDIlib.send_create_t { p_ndi_name = utf8Name };
-                var sender = NDIlib.send_create(ref settings);
-                Marshal.FreeCoTaskMem(utf8Name);
+                Assert.Equal("announced", sender.StandardOutput.ReadLine());
 
                 NdiSourceController.RefreshSourceList();
                 var listed = NdiSourceController.GetCurrentSources.Single(pair => pair.Key.EndsWith($" ({name})"));
                 Assert.Equal($"{Environment.MachineName.ToUpperInvariant()} ({name})", listed.Key);
                 Assert.Same(added, listed.Value.Single());
 
-                NDIlib.send_destroy(sender);
+                sender.Kill();
+                sender.WaitForExit();
                 NdiSourceController.RefreshSourceList();
                 Assert.DoesNotContain(NdiSourceController.GetCurrentSources, pair => pair.Key == listed.Key);
             }
             finally
             {
                 NdiSourceController.SourcesAdded -= onAdded;
+                if (!sender.HasExited) sender.Kill();
             }
         }
 

@@ -9,8 +9,7 @@ namespace NDI.Common
     /// <summary>The machine's NDI configuration (the groups its access manager set), read anew at each access.</summary>
     public sealed class NDISettings : ISingletonService
     {
-        public static string ConfigFilePath { get; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Newtek", "NDI", "ndi-config.v1.json");
+        public static string ConfigFilePath { get; } = Environment.GetEnvironmentVariable("AllUsersProfile") + "\\NDI\\ndi-config.v1.json";
 
         /// <summary>The "ndi" section of the file; an empty one when the file is missing or unreadable.</summary>
         public NDIRoot NDIRoot
