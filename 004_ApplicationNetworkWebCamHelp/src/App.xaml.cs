@@ -30,15 +30,17 @@ namespace Application_Network_WebCamHelp
         /// <summary>Set by /StartWebcam: the page opens on the webcam tool.</summary>
         public string StartWebcamCmdArg { get; private set; }
 
+        /// <summary>Set by /&lt;tutorial&gt;: the first instance's page opens that tutorial once it has started.</summary>
+        public TutorialNames TutorialCmdArg { get; private set; }
+
         private Mutex m_singleInstance;
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            TutorialNames tutorial = 0;
             foreach (string arg in e.Args)
             {
                 if (Enum.TryParse(arg.TrimStart('/'), true, out TutorialNames named))
-                    tutorial = named;
+                    TutorialCmdArg = named;
                 else if (arg.Equals("/StartWebcam", StringComparison.OrdinalIgnoreCase))
                     StartWebcamCmdArg = "StartWebcam";
             }
@@ -49,10 +51,11 @@ namespace Application_Network_WebCamHelp
                 HasToShutdown = true;
                 // This process was just started by the user, so it may hand the right to come forward to the first.
                 WIN_API.AllowSetForegroundWindow(-1);
-                WIN_API.PostMessage((IntPtr)WIN_API.SpecialWindowHandles.HWND_BROADCAST, HelpIdMessage, IntPtr.Zero, (IntPtr)tutorial);
-                StartupUri = null;
+                WIN_API.PostMessage((IntPtr)WIN_API.SpecialWindowHandles.HWND_BROADCAST, HelpIdMessage, IntPtr.Zero, (IntPtr)TutorialCmdArg);
                 Shutdown();
             }
+            else
+                StartupUri = new Uri("/src/MainWindow.xaml", UriKind.Relative);
             base.OnStartup(e);
         }
     }

@@ -1089,6 +1089,10 @@ namespace Application_Network_WebCamHelp
 
                 // Called last, after all the state setters above have been queued in this order.
                 WebBrowser.CoreWebView2.ExecuteScriptAsync("StartExecution()");
+
+                // A tutorial asked for on the first instance's command line opens as WndProc opens one.
+                if (Enum.IsDefined(typeof(App.TutorialNames), m_App.TutorialCmdArg))
+                    WebBrowser.CoreWebView2.ExecuteScriptAsync("startHelp(\"" + m_App.TutorialCmdArg + "\")");
             }
 
         }

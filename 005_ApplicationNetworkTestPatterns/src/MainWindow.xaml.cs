@@ -447,7 +447,7 @@ namespace Application_Network_TestPatterns
         // For visiting the NewTek store online
         private void VisitNewTekStore(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo("https://store.newtek.com") { UseShellExecute = true });
+            System.Diagnostics.Process.Start("https://store.newtek.com");
         }
 
 
