@@ -1,7 +1,8 @@
 // STAND-IN for "Application.NDI.Bridge.x64.exe -reportbps <ms> <bridge.json>", the tunnel between two sites. It reads
 // the "bridge" section of the file: a host listens on loopback at "port"; a join connects to "address":"port". The host
-// sends a random challenge, the join answers with its "id" and HMAC-SHA256(challenge) keyed with "secure"; the host
-// accepts it, or rejects it when the keys differ or the id is already connected. Once joined, both sides exchange a
+// sends a random challenge, the join answers with HMAC-SHA256(challenge) keyed with "secure" and its bridge name (the
+// "ndi" section's "machinename"); the host accepts it, or rejects it when the keys differ or the name is already
+// connected. Once joined, both sides exchange a
 // ping every 100 ms. Lines printed: "Accepted connection from <peer>", "<peer> closed connection" (host);
 // "Connected to Host", "Starting connection warmup", "Finished connection warmup" (after "bufferdelay" ms),
 // "Lost connection to Host", "Connection rejected: <reason>" (join); and every <ms> the bytes moved per second,
@@ -31,10 +32,11 @@ namespace HelperPrograms
         internal static int Run(string[] args)
         {
             var interval = int.Parse(Program.Option(args, "-reportbps") ?? "1000");
-            JsonElement bridge;
+            JsonElement root, bridge;
             try
             {
-                bridge = JsonDocument.Parse(File.ReadAllText(args.Last())).RootElement.GetProperty("bridge");
+                root = JsonDocument.Parse(File.ReadAllText(args.Last())).RootElement;
+                bridge = root.GetProperty("bridge");
             }
             catch (Exception e)
             {
@@ -42,7 +44,7 @@ namespace HelperPrograms
                 return 1;
             }
             var key = Encoding.UTF8.GetBytes(Text(bridge, "secure") ?? string.Empty);
-            var id = Text(bridge, "id") ?? string.Empty;
+            var name = (root.TryGetProperty("ndi", out var ndi) ? Text(ndi, "machinename") : null) ?? string.Empty;
             var port = bridge.GetProperty("port").GetInt32();
             s_bufferDelay = bridge.TryGetProperty("bufferdelay", out var delay) ? delay.GetInt32() : 0;
 
@@ -62,7 +64,7 @@ namespace HelperPrograms
             }
             else
             {
-                _ = Join(Text(bridge, "address"), port, key, id);
+                _ = Join(Text(bridge, "address"), port, key, name);
             }
 
             using var timer = new Timer(_ => Report(interval), null, interval, interval);
@@ -97,13 +99,13 @@ namespace HelperPrograms
                         var link = new Link(client.GetStream());
                         var challenge = RandomNumberGenerator.GetBytes(16);
                         await link.Send("CHALLENGE " + Convert.ToHexString(challenge));
-                        var hello = (await link.Receive())?.Split(' ');
+                        var hello = (await link.Receive())?.Split(' ', 3);
                         if (hello is not { Length: 3 } || hello[0] != "JOIN") return;
                         string reason;
                         lock (joined)
                         {
-                            reason = !Proof(key, challenge).Equals(hello[2], StringComparison.OrdinalIgnoreCase) ? "Encryption is invalid"
-                                : !joined.Add(hello[1]) ? "Bridge name is in use" : null;
+                            reason = !Proof(key, challenge).Equals(hello[1], StringComparison.OrdinalIgnoreCase) ? "Encryption is invalid"
+                                : !joined.Add(hello[2]) ? "Bridge name is in use" : null;
                         }
                         if (reason != null)
                         {
@@ -113,14 +115,14 @@ namespace HelperPrograms
                         await link.Send("ACCEPT");
                         Console.WriteLine($"Accepted connection from {peer}");
                         await link.Run();
-                        lock (joined) joined.Remove(hello[1]);
+                        lock (joined) joined.Remove(hello[2]);
                         Console.WriteLine($"{peer} closed connection");
                     }
                 });
             }
         }
 
-        private static async Task Join(string address, int port, byte[] key, string id)
+        private static async Task Join(string address, int port, byte[] key, string name)
         {
             while (true)
             {
@@ -131,7 +133,7 @@ namespace HelperPrograms
                     var link = new Link(client.GetStream());
                     var challenge = (await link.Receive())?.Split(' ');
                     if (challenge is not { Length: 2 } || challenge[0] != "CHALLENGE") throw new IOException("no challenge");
-                    await link.Send($"JOIN {id} {Proof(key, Convert.FromHexString(challenge[1]))}");
+                    await link.Send($"JOIN {Proof(key, Convert.FromHexString(challenge[1]))} {name}");
                     var answer = await link.Receive();
                     if (answer != null && answer.StartsWith("REJECT "))
                     {

@@ -47,7 +47,7 @@ namespace Tests.Bridge
         }
 
         [Fact]
-        public async Task HostAndJoinConnectOnOnePortAndAWrongKeyIsRejected()
+        public async Task HostAndJoinConnectOnOnePortAndAWrongKeyOrATakenNameIsRejected()
         {
             var port = FreePort();
             var host = Get<HostViewModel>();
@@ -73,6 +73,15 @@ namespace Tests.Bridge
             intruder.ErrorCommand.Subscribe(x => error = x);
             intruder.StartCommand.Execute().Subscribe();
             Assert.True(await Until(() => error == "The encryption key was rejected by the host." && !intruder.IsRunning), error);
+
+            var twin = Get<ConnectionViewModel>();
+            twin.IPAddressString = "127.0.0.1";
+            twin.Port = port;
+            twin.EncryptionKey = "key-1";
+            twin.BridgeName = join.BridgeName;
+            twin.ErrorCommand.Subscribe(x => error = x);
+            twin.StartCommand.Execute().Subscribe();
+            Assert.True(await Until(() => error == $"The bridge name \"{join.BridgeName}\" is already in use." && !twin.IsRunning), error);
 
             join.StartCommand.Execute().Subscribe();
             Assert.True(await Until(() => !join.IsRunning && host.StatusMessage == "Waiting for clients..."), host.StatusMessage);

@@ -21,6 +21,7 @@ using Framework.UI;
 
 using global::Application.NDI.Common;
 
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 using ReactiveUI;
@@ -39,6 +40,7 @@ namespace Application.NDI.Bridge.UI
         private readonly EventId m_eventId;
         private readonly ILogger<MainWindow> m_logger;
         private readonly LaunchArgumentsService m_launchArguments;
+        private LoggingWindow m_loggingWindow;
 
         #region ctor
 
@@ -189,6 +191,18 @@ namespace Application.NDI.Bridge.UI
 
             // minimize
             if (m_launchArguments.AutorunFlag) WindowState = WindowState.Minimized;
+        }
+
+        /// <summary>Shows the log window that the host builds, once; while it is open, a click brings it forward.</summary>
+        private void LogButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (m_loggingWindow == null)
+            {
+                m_loggingWindow = NDIApplication.Host.Services.GetRequiredService<LoggingWindow>();
+                m_loggingWindow.Closed += (_, _) => m_loggingWindow = null;
+                m_loggingWindow.Show();
+            }
+            m_loggingWindow.Activate();
         }
 
         #region Commands
