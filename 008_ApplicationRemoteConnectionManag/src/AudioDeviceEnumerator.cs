@@ -32,6 +32,11 @@ namespace ApplicationRemoteConnectionManager
 	{
 		public string DeviceFriendlyName { get; set; }
 
+		// A device is known by its name, so the selected device is the listed one of that name when the list is read again.
+		public override bool Equals(object obj) => obj is AudioInputDevice other && other.DeviceFriendlyName == DeviceFriendlyName;
+
+		public override int GetHashCode() => DeviceFriendlyName?.GetHashCode() ?? 0;
+
 		public override string ToString()
 		{
 			return DeviceFriendlyName;

@@ -1,9 +1,11 @@
 // STAND-IN for "Application.NDI.Remote.x64.exe", the program that runs one remote connection of the Remote Connection
 // Manager (008). The remote-link service it talks to cannot be had here, so it only holds the connection's place: started
 // with /alias="<name>" /serial="<uuid>" and the rest of the connection's args (plus /share, /notification, /parent=), it
-// runs until the same serial is started again (the new args take over) or "/shutdown /alias= /serial=" names it. Args
-// without a serial (ones that could not be decrypted) end it at once. It prints nothing: the manager reads nothing back.
+// runs until the same serial is started again (the new args take over) or "/shutdown /alias= /serial=" names it; a
+// shutdown stops only an instance started before it, never one started after it. Args without a serial (ones that could
+// not be decrypted) end it at once. It prints nothing: the manager reads nothing back.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -17,13 +19,27 @@ namespace HelperPrograms
             var serial = args.FirstOrDefault(arg => arg.StartsWith("/serial=", StringComparison.OrdinalIgnoreCase))?.Substring(8);
             if (string.IsNullOrEmpty(serial)) return 1;
 
-            // The running instance of a connection is the process whose id its serial's file holds.
+            // The running instance of a connection is the process whose id its serial's file holds; the serial's
+            // ".shutdown" file holds the id of the instance a shutdown stops.
             var folder = Path.Combine(Path.GetTempPath(), "Application.NDI.Remote");
             var file = Path.Combine(folder, string.Concat(serial.Split(Path.GetInvalidFileNameChars())) + ".pid");
+            var shutdownFile = Path.ChangeExtension(file, ".shutdown");
             Directory.CreateDirectory(folder);
             if (args.Contains("/shutdown", StringComparer.OrdinalIgnoreCase))
             {
-                File.Delete(file);
+                // The instance running when this shutdown was issued started before it; one that started later is a
+                // restart that already took the connection's place, and stays.
+                try
+                {
+                    var running = File.ReadAllText(file);
+                    using var instance = Process.GetProcessById(int.Parse(running));
+                    if (instance.StartTime < Process.GetCurrentProcess().StartTime)
+                        File.WriteAllText(shutdownFile, running);
+                }
+                catch (Exception)
+                {
+                    // No instance runs, or it ended meanwhile.
+                }
                 return 0;
             }
 
@@ -36,10 +52,11 @@ namespace HelperPrograms
                 try
                 {
                     if (File.ReadAllText(file) != pid) return 0;
+                    if (File.Exists(shutdownFile) && File.ReadAllText(shutdownFile) == pid) return 0;
                 }
                 catch (IOException)
                 {
-                    // A new start of the same connection is writing the file.
+                    // A new start or a shutdown of the same connection is writing its file.
                 }
             }
         }

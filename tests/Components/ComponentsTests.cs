@@ -45,11 +45,14 @@ namespace Tests.Components
         }
 
         [Fact]
-        public async Task ForEachAsyncRunsEveryBodyAtMostDegreeAtOnce()
+        public async Task ForEachAsyncRunsEveryItemItWasGivenAtMostDegreeAtOnce()
         {
             int running = 0, maxRunning = 0, done = 0;
-            await ControlsHelper.ForEachAsync(Enumerable.Range(0, 8), 2, async i =>
+            var items = Enumerable.Range(0, 8).ToList();
+            var started = new TaskCompletionSource();
+            var walk = ControlsHelper.ForEachAsync(items, 2, async i =>
             {
+                started.TrySetResult();
                 var now = Interlocked.Increment(ref running);
                 lock (this)
                     maxRunning = Math.Max(maxRunning, now);
@@ -57,6 +60,10 @@ namespace Tests.Components
                 Interlocked.Decrement(ref running);
                 Interlocked.Increment(ref done);
             });
+            // As the Remote Connection Manager's BringToForeground reloads the connections while they are started.
+            await started.Task;
+            items.Add(8);
+            await walk;
             Assert.Equal(8, done);
             Assert.Equal(2, maxRunning);
         }

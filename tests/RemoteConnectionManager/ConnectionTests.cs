@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using ApplicationRemoteConnectionManager;
 using Newtonsoft.Json;
@@ -42,6 +45,37 @@ namespace Tests.RemoteConnectionManager
 			Assert.EndsWith("/talkback=\"PC (Mic)\" /talkbackenabled=1", ownArgs);
 			Assert.StartsWith("/alias=\"Guest\" /serial=\"u-2\" /token=\"tok\"", incomingArgs);
 			Assert.EndsWith("/talkback=\"None\" /talkbackenabled=0", incomingArgs);
+		}
+
+		[Fact]
+		public void ARevokeLeavesTheConnectionItRestartsAtOnceRunning()
+		{
+			// The helper MainWindow runs (WEBRTC_EXE_PATH, beside the program), with the args ShutdownConnection and
+			// OpenConnection give it, in RevokeMyConnections' order: shutdown, then restart at once.
+			var con = new Connection { Uuid = Guid.NewGuid().ToString(), Name = "Revoked" };
+			Process Run(string args) => Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Application.NDI.Remote.x64.exe"), args) { CreateNoWindow = true });
+			var shutdownArgs = $"/shutdown /alias=\"{con.Name}\" /serial=\"{con.Uuid}\"";
+			var running = Run(con.BuildExeArgs("None", 0));
+			try
+			{
+				Assert.False(running.WaitForExit(300));
+				for (int round = 0; round < 10; round++)
+				{
+					using var shutdown = Run(shutdownArgs);
+					var restarted = Run(con.BuildExeArgs("None", 0));
+					Assert.True(running.WaitForExit(5000), $"round {round}: the revoked instance still runs");
+					running.Dispose();
+					running = restarted;
+					shutdown.WaitForExit();
+					Assert.False(restarted.WaitForExit(300), $"round {round}: the restarted instance stopped");
+				}
+				Run(shutdownArgs).WaitForExit();
+				Assert.True(running.WaitForExit(5000), "a shutdown alone leaves the connection running");
+			}
+			finally
+			{
+				if (!running.HasExited) running.Kill();
+			}
 		}
 	}
 }

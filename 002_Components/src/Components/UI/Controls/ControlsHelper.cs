@@ -24,11 +24,11 @@ namespace Components.UI.Controls
 
         /// <summary>
         /// Runs <paramref name="body"/> on each item, at most <paramref name="degreeOfParallelism"/> at once; completes when
-        /// all bodies are done.
+        /// all bodies are done. It walks a copy of the items taken at the call, so the source may change meanwhile.
         /// </summary>
         public static Task ForEachAsync<T>(IEnumerable<T> source, int degreeOfParallelism, Func<T, Task> body)
         {
-            return Task.WhenAll(Partitioner.Create(source).GetPartitions(degreeOfParallelism).Select(partition => Task.Run(async () =>
+            return Task.WhenAll(Partitioner.Create(source.ToList(), true).GetPartitions(degreeOfParallelism).Select(partition => Task.Run(async () =>
             {
                 using (partition)
                 {

@@ -5,20 +5,13 @@ using System.Windows.Controls;
 namespace Components.UI.Controls
 {
     /// <summary>
-    /// The data of <see cref="TextSlider.ValueChanged"/>.
-    /// </summary>
-    public class TextSliderValueChangedEventArgs : EventArgs
-    {
-    }
-
-    /// <summary>
     /// A slider with a text box that shows its value and takes a typed one. The value is kept within Minimum..Maximum.
     /// </summary>
     public partial class TextSlider : UserControl
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
             nameof(Value), typeof(double), typeof(TextSlider),
-            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceToRange));
+            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, null, CoerceToRange));
 
         public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(
             nameof(Minimum), typeof(double), typeof(TextSlider), new PropertyMetadata(0.0, OnRangeChanged));
@@ -30,11 +23,6 @@ namespace Components.UI.Controls
         {
             InitializeComponent();
         }
-
-        /// <summary>
-        /// Raised when the value changes.
-        /// </summary>
-        public event EventHandler<TextSliderValueChangedEventArgs> ValueChanged;
 
         public double Value
         {
@@ -63,12 +51,6 @@ namespace Components.UI.Controls
         private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             d.CoerceValue(ValueProperty);
-        }
-
-        private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var slider = (TextSlider)d;
-            slider.ValueChanged?.Invoke(slider, new TextSliderValueChangedEventArgs());
         }
     }
 }
