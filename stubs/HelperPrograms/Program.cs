@@ -1,8 +1,9 @@
 // STAND-INS for the helper programs that the NDI programs start: host programs (a discovery server, a transcoder, a
 // network tunnel, a public-address probe, a remote connection, a video monitor) that cannot be had here. One program
 // serves them all: it is placed into a program's output folder under each file name that program starts
-// (HelperPrograms.targets; Studio Monitor into its own folder) and picks the stand-in by the name it was started under. Each prints only the lines its caller parses, computed from what it really does, and
-// reads "key value" lines on its standard input; the input closing is the request to stop.
+// (HelperPrograms.targets; Studio Monitor into its own folder) and picks the stand-in by the name it was started under.
+// Each prints only the lines its caller parses, computed from what it really does, and reads "key value" lines on its
+// standard input; the input closing is the request to stop.
 // To serve one more name: one case below and one file with its Run method.
 using System;
 using System.IO;

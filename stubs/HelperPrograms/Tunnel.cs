@@ -2,11 +2,11 @@
 // the "bridge" section of the file: a host listens on loopback at "port"; a join connects to "address":"port". The host
 // sends a random challenge, the join answers with HMAC-SHA256(challenge) keyed with "secure" and its bridge name (the
 // "ndi" section's "machinename"); the host accepts it, or rejects it when the keys differ or the name is already
-// connected. Once joined, both sides exchange a
-// ping every 100 ms. Lines printed: "Accepted connection from <peer>", "<peer> closed connection" (host);
-// "Connected to Host", "Starting connection warmup", "Finished connection warmup" (after "bufferdelay" ms),
-// "Lost connection to Host", "Connection rejected: <reason>" (join); and every <ms> the bytes moved per second,
-// "Send=<n>Bps. Receive=<n>Bps. SendFail=<n>Bps.", and the measured ping times, "Rtt=<n>us. MinRtt=<n>us. MaxRtt=<n>us."
+// connected. Once joined, both sides exchange a ping every 100 ms. Lines printed: "Accepted connection from <peer>",
+// "<peer> closed connection" (host); "Connected to Host", "Starting connection warmup", "Finished connection warmup"
+// (after "bufferdelay" ms), "Lost connection to Host", "Connection rejected: <reason>" (join); and every <ms> the bytes
+// moved per second, "Send=<n>Bps. Receive=<n>Bps. SendFail=<n>Bps.", and the measured ping times,
+// "Rtt=<n>us. MinRtt=<n>us. MaxRtt=<n>us."
 // "bufferdelay <ms>" on the input changes the warmup of later connections.
 using System;
 using System.Collections.Generic;

@@ -37,9 +37,9 @@ namespace NewTek
             var instance = new IntPtr(Interlocked.Increment(ref _lastInstance));
             Directory.CreateDirectory(AnnouncedFolder);
             // Written aside and moved in, so a finder never reads half a file.
-            var written = SourceFile(instance) + ".tmp";
-            File.WriteAllLines(written, new[] { Environment.ProcessId.ToString(), string.IsNullOrEmpty(groups) ? "public" : groups, $"{MachineName} ({name})" });
-            File.Move(written, SourceFile(instance));
+            var file = SourceFile(instance);
+            File.WriteAllLines(file + ".tmp", new[] { Environment.ProcessId.ToString(), string.IsNullOrEmpty(groups) ? "public" : groups, $"{MachineName} ({name})" });
+            File.Move(file + ".tmp", file);
             return instance;
         }
 
@@ -48,9 +48,10 @@ namespace NewTek
         /// <summary>Withdraws the source of the instance; false when it was not announced.</summary>
         internal static bool Withdraw(IntPtr instance)
         {
-            if (!File.Exists(SourceFile(instance)))
+            var file = SourceFile(instance);
+            if (!File.Exists(file))
                 return false;
-            File.Delete(SourceFile(instance));
+            File.Delete(file);
             return true;
         }
 
