@@ -2,13 +2,17 @@
 // Manager (008). The remote-link service it talks to cannot be had here, so it only holds the connection's place: started
 // with /alias="<name>" /serial="<uuid>" and the rest of the connection's args (plus /share, /notification, /parent=), it
 // runs until the same serial is started again (the new args take over) or "/shutdown /alias= /serial=" names it; a
-// shutdown stops only an instance started before it, never one started after it. Args without a serial (ones that could
-// not be decrypted) end it at once. It prints nothing: the manager reads nothing back.
+// shutdown stops only an instance started before it, never one started after it. While it runs it announces the source
+// the connection makes of the remote guest's video, an NDI sender named by its alias (stubs/NewTek.NDI), so the find
+// functions list it as "MACHINE (<alias>)"; it withdraws it when it ends. Args without a serial (ones that could not be
+// decrypted) end it at once. It prints nothing: the manager reads nothing back.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using NewTek;
 
 namespace HelperPrograms
 {
@@ -45,19 +49,29 @@ namespace HelperPrograms
 
             var pid = Environment.ProcessId.ToString();
             File.WriteAllText(file, pid);
-            while (true)
+            var alias = args.FirstOrDefault(arg => arg.StartsWith("/alias=", StringComparison.OrdinalIgnoreCase))?.Substring(7);
+            var settings = new NDIlib.send_create_t { p_ndi_name = Marshal.StringToCoTaskMemUTF8(alias) };
+            var sender = NDIlib.send_create(ref settings);
+            try
             {
-                Thread.Sleep(200);
-                if (!File.Exists(file)) return 0;
-                try
+                while (true)
                 {
-                    if (File.ReadAllText(file) != pid) return 0;
-                    if (File.Exists(shutdownFile) && File.ReadAllText(shutdownFile) == pid) return 0;
+                    Thread.Sleep(200);
+                    if (!File.Exists(file)) return 0;
+                    try
+                    {
+                        if (File.ReadAllText(file) != pid) return 0;
+                        if (File.Exists(shutdownFile) && File.ReadAllText(shutdownFile) == pid) return 0;
+                    }
+                    catch (IOException)
+                    {
+                        // A new start or a shutdown of the same connection is writing its file.
+                    }
                 }
-                catch (IOException)
-                {
-                    // A new start or a shutdown of the same connection is writing its file.
-                }
+            }
+            finally
+            {
+                NDIlib.send_destroy(sender);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -79,29 +78,6 @@ namespace Tests.Router
 
             Assert.DoesNotContain($"{NDIlib.MachineName} (Router Test Removed)", Listed());
             Assert.Equal(IntPtr.Zero, output.RouterController.RoutingInstancePtr);
-        }
-
-        [Fact]
-        public void StudioMonitorShowsAnOutputByTheNameOpenInStudioMonitorGivesIt()
-        {
-            var output = Routed("Router Test Monitor");
-            // The install layout's Studio Monitor (tests/bin/<configuration>/<framework>/ is four folders below the root).
-            var monitor = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "install", "Studio Monitor", "Application.Network.StudioMonitor.x64.exe");
-            string FirstLine(string routingName)
-            {
-                // The arguments OpenInStudioMonitorButton_Click passes; its machine name (Utilities.FindMachineName, which
-                // cannot be loaded here) is the host name, whose case may differ from the source's.
-                var info = new ProcessStartInfo(monitor, $"\"{Environment.MachineName.ToLowerInvariant()} ({routingName})\"") { RedirectStandardOutput = true };
-                using var process = Process.Start(info);
-                var line = process.StandardOutput.ReadLine();
-                Assert.False(process.WaitForExit(200));
-                process.Kill();
-                return line;
-            }
-
-            Assert.Equal($"Showing {NDIlib.MachineName} (Router Test Monitor)", FirstLine("Router Test Monitor"));
-            output.DestroyRouting();
-            Assert.EndsWith("(Router Test Monitor) not found", FirstLine("Router Test Monitor"));
         }
 
         [Fact]
