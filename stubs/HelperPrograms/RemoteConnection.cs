@@ -20,7 +20,9 @@ namespace HelperPrograms
     {
         internal static int Run(string[] args)
         {
-            var serial = args.FirstOrDefault(arg => arg.StartsWith("/serial=", StringComparison.OrdinalIgnoreCase))?.Substring(8);
+            // The value of a "/key=value" argument, or null.
+            string Value(string key) => args.FirstOrDefault(arg => arg.StartsWith(key, StringComparison.OrdinalIgnoreCase))?.Substring(key.Length);
+            var serial = Value("/serial=");
             if (string.IsNullOrEmpty(serial)) return 1;
 
             // The running instance of a connection is the process whose id its serial's file holds; the serial's
@@ -49,8 +51,7 @@ namespace HelperPrograms
 
             var pid = Environment.ProcessId.ToString();
             File.WriteAllText(file, pid);
-            var alias = args.FirstOrDefault(arg => arg.StartsWith("/alias=", StringComparison.OrdinalIgnoreCase))?.Substring(7);
-            var settings = new NDIlib.send_create_t { p_ndi_name = Marshal.StringToCoTaskMemUTF8(alias) };
+            var settings = new NDIlib.send_create_t { p_ndi_name = Marshal.StringToCoTaskMemUTF8(Value("/alias=")) };
             var sender = NDIlib.send_create(ref settings);
             try
             {
