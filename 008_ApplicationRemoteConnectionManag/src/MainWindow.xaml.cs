@@ -278,7 +278,11 @@ namespace ApplicationRemoteConnectionManager
 					}
 				}
 				catch
-				{}
+				{
+					// If the existing file cannot be parsed, nothing is written, so other sections
+					// of the shared file are not overwritten.
+					return;
+				}
 			}
 
 			// A new incoming connection inherits TURN and talkback settings from the first own
@@ -488,7 +492,11 @@ namespace ApplicationRemoteConnectionManager
 					}
 				}
 				catch
-				{}
+				{
+					// If the existing file cannot be parsed, nothing is written, so other sections
+					// of the shared file are not overwritten.
+					return;
+				}
 			}
 
 			if (configJson == null)
@@ -1002,6 +1010,10 @@ namespace ApplicationRemoteConnectionManager
 		}
 		private void IncomingConnectionsDisconnectAllButton_Clicked(object sender, RoutedEventArgs e)
 		{
+			foreach (Connection con in IncomingConnections)
+			{
+				ShutdownConnection(con);
+			}
 			IncomingConnections.Clear();
 			UpdateConfigJson();
 		}
@@ -1129,7 +1141,7 @@ namespace ApplicationRemoteConnectionManager
 			if (IsHosted)
 			{
 				// Waits up to 2500 ms for the helper's UI before the hosted window closes.
-				proc.WaitForInputIdle(2500);
+				proc?.WaitForInputIdle(2500);
 				_isClosing = true;
 				Close();
 			}
