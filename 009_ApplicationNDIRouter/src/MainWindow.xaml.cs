@@ -1180,9 +1180,9 @@ namespace Application.NDI.Router
             // Clipboard access can throw when another process holds the clipboard; the copy is
             // then silently skipped. With copy set to false, the data is not kept on the clipboard
             // after this process exits.
-            Clipboard.Clear();
             try
             {
+                Clipboard.Clear();
                 Clipboard.SetDataObject(dataObject, false);
             }
             catch { }

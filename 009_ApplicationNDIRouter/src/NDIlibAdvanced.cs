@@ -159,12 +159,11 @@ namespace Application.NDI.Router
 
     public static bool routing_clear(IntPtr p_instance) => (IntPtr.Size == 8) ? UnsafeNativeMethods.routing_clear_64(p_instance) : UnsafeNativeMethods.routing_clear_32(p_instance);
 
-    public static Int32 routing_clear(IntPtr p_instance, uint timeout_in_ms) => (IntPtr.Size == 8) ? 
+    public static Int32 routing_get_no_connections(IntPtr p_instance, uint timeout_in_ms) => (IntPtr.Size == 8) ? 
       UnsafeNativeMethods.routing_get_no_connections_64(p_instance, timeout_in_ms) : UnsafeNativeMethods.routing_get_no_connections_32(p_instance, timeout_in_ms);
 
-    public static source_t routing_get_source_name(IntPtr p_instance, ref NDIlibAdvanced.source_t p_failover_source) => (IntPtr.Size == 8) ?
-      (NDIlibAdvanced.source_t)Marshal.PtrToStructure(UnsafeNativeMethods.routing_get_source_name_64(p_instance), typeof(NDIlibAdvanced.source_t)) :
-      (NDIlibAdvanced.source_t)Marshal.PtrToStructure(UnsafeNativeMethods.routing_get_source_name_32(p_instance), typeof(NDIlibAdvanced.source_t));
+    public static string routing_get_source_name(IntPtr p_instance) => Marshal.PtrToStringUTF8((IntPtr.Size == 8) ?
+      UnsafeNativeMethods.routing_get_source_name_64(p_instance) : UnsafeNativeMethods.routing_get_source_name_32(p_instance));
 
     /// <summary>
     /// The frame and the buffer behind p_data only have to be valid while the call runs; the frame
