@@ -27,9 +27,19 @@ public class Rootobject : SaveMe
         return (Rootobject)this.MemberwiseClone();
     }
 
+    /// <summary>
+    /// The copy gets its own Host, Join and Local, each with its own encoderSettins.
+    /// </summary>
     public Rootobject DeepCopy()
     {
-        return (Rootobject)this.MemberwiseClone();
+        Rootobject copy = (Rootobject)this.MemberwiseClone();
+        copy.Host = Host?.ShallowCopy();
+        copy.Join = Join?.ShallowCopy();
+        copy.Local = Local?.ShallowCopy();
+        if (copy.Host != null) copy.Host.encoderSettins = Host.encoderSettins?.ShallowCopy();
+        if (copy.Join != null) copy.Join.encoderSettins = Join.encoderSettins?.ShallowCopy();
+        if (copy.Local != null) copy.Local.encoderSettins = Local.encoderSettins?.ShallowCopy();
+        return copy;
     }
 }
 

@@ -17,7 +17,7 @@ public class VpnBridge : SaveMe
 
     /// <summary>
     /// Nulls the optional vpn switches so the null-ignoring properties drop out of the next save.
-    /// id is left as it is.
+    /// The required ntk, srcgroups and id are left as they are, since a null one fails the save.
     /// </summary>
     public void ResetAll()
     {
@@ -25,8 +25,6 @@ public class VpnBridge : SaveMe
         vpn.publisher = null;
         vpn.address = null;
         vpn.port = null;
-        vpn.ntk = null;
-        vpn.srcgroups = null;
         vpn.local = null;
         vpn.reflect = null;
         vpn.secure = null;
@@ -40,7 +38,10 @@ public class VpnBridge : SaveMe
 
     public VpnBridge DeepCopy()
     {
-        return (VpnBridge)this.MemberwiseClone();
+        VpnBridge copy = (VpnBridge)this.MemberwiseClone();
+        copy.ndi = ndi?.DeepCopy();
+        copy.vpn = vpn?.DeepCopy();
+        return copy;
     }
 }
 
@@ -63,7 +64,10 @@ public class Ndi
 
     public Ndi DeepCopy()
     {
-        return (Ndi)this.MemberwiseClone();
+        Ndi copy = (Ndi)this.MemberwiseClone();
+        copy.groups = groups?.DeepCopy();
+        copy.networks = networks?.DeepCopy();
+        return copy;
     }
 }
 

@@ -37,11 +37,11 @@ namespace PrisaDex.NdiGroupEditor
         /// Begin Net
         /// </summary>
         public ObservableValidationProperty<string> NetPrefix { get; } = new(
-                new RegexValidator("\\b\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\b", "Valid IP only. Ex: 192.0.2.0")
+                new RegexValidator("^((25[0-5]|2[0-4]\\d|1?\\d?\\d)\\.){3}(25[0-5]|2[0-4]\\d|1?\\d?\\d)$", "Valid IP only. Ex: 192.0.2.0")
             );
 
         public ObservableValidationProperty<string> NetMask { get; } = new(
-                new RegexValidator("\\b\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\b", "Valid Mask only. Ex: 192.0.2.0")
+                new RegexValidator("^((25[0-5]|2[0-4]\\d|1?\\d?\\d)\\.){3}(25[0-5]|2[0-4]\\d|1?\\d?\\d)$", "Valid Mask only. Ex: 192.0.2.0")
             );
 
         #endregion

@@ -188,6 +188,9 @@ namespace PrisaDex.NdiGroupEditor.Network
                 _Device = value;
                 _DeviceIndex = (int)_Device.DeviceType;
 
+                // As in the DeviceIndex setter, a type without login support clears the secure flag.
+                if (!HasSecureOption) UseSecureConnection.Value = false;
+
                 // The local name field is shown for every type except NDISource.
                 this.LocalDeviceNameVisiblity = this._DeviceIndex != (int)NetworkDeviceType.NDISource;
 
@@ -435,10 +438,12 @@ namespace PrisaDex.NdiGroupEditor.Network
                     Marshal.Copy(plainBlob.pbData, passowrdBytes, 0, plainBlob.cbData);
                     Uri uri = new Uri(System.Text.Encoding.Default.GetString(passowrdBytes));
 
+                    // The username and password were escaped when stored, and the first colon
+                    // separates them.
                     if (uri.UserInfo.Contains(':'))
                     {
-                        this.Username.Value = uri.UserInfo.Split(':')[0];
-                        passwordBox.Password = uri.UserInfo.Split(':')[1];
+                        this.Username.Value = Uri.UnescapeDataString(uri.UserInfo.Split(':')[0]);
+                        passwordBox.Password = Uri.UnescapeDataString(uri.UserInfo.Split(':', 2)[1]);
                     }
                     // Host drops the schema and the credentials, leaving only the bare address in
                     // Ip.
@@ -493,7 +498,7 @@ namespace PrisaDex.NdiGroupEditor.Network
 
                     try
                     {
-                        string valueTmp = this.Device.IpSchema + @"://" + this.Username?.ToString() + ":" + passwordBox.Password + "@" + this.Ip;
+                        string valueTmp = this.Device.IpSchema + @"://" + Uri.EscapeDataString(this.Username?.ToString()) + ":" + Uri.EscapeDataString(passwordBox.Password) + "@" + this.Ip;
                         byte[] bufferEntropy = Encoding.ASCII.GetBytes(valueTmp);
                         IntPtr buffer_b = Marshal.AllocHGlobal(bufferEntropy.Length);
                         Marshal.Copy(bufferEntropy, 0, buffer_b, bufferEntropy.Length);

@@ -87,20 +87,20 @@ namespace PrisaDex.NdiGroupEditor.Serialization
             // BackingProperty.
             try
             {
-                if (!File.Exists(Constants.NET_CONFIG_PATH))
-                {
-                    File.WriteAllLines(Constants.NET_CONFIG_PATH, new[] { FAULT_STR });
-                }
-
-                var text = File.ReadAllText(Constants.NET_CONFIG_PATH);
                 try
                 {
+                    if (!File.Exists(Constants.NET_CONFIG_PATH))
+                    {
+                        File.WriteAllLines(Constants.NET_CONFIG_PATH, new[] { FAULT_STR });
+                    }
+
+                    var text = File.ReadAllText(Constants.NET_CONFIG_PATH);
                     _workingCopy = JObject.Parse(text);
                 }
                 catch
                 {
-                    // An unparseable file is replaced in memory only. The disk keeps the old text
-                    // until Save.
+                    // A file that cannot be written, read or parsed is replaced in memory only.
+                    // The disk keeps the old text until Save.
                     _workingCopy = JObject.Parse(FAULT_STR);
                 }
 
@@ -126,6 +126,9 @@ namespace PrisaDex.NdiGroupEditor.Serialization
                         bool isLast = i == parts.Length - 1;
 
                         var child = current.SelectToken(part);
+                        // A non-object where nesting is expected is replaced by an empty object.
+                        if (!isLast && child is not null and not JObject)
+                            child = ((JProperty)child.Parent!).Value = new JObject();
                         // Check if the current token exists
                         if (child == null)
                         {

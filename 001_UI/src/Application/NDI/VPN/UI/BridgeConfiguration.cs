@@ -105,8 +105,8 @@ namespace Application.NDI.VPN.UI
 
             if (!File.Exists(newPath) && File.Exists(oldPath))
             {
-                // File.Copy does not create directories, so this throws if the ProgramData folder
-                // does not exist yet.
+                // File.Copy does not create directories, so the ProgramData folder is made first.
+                Directory.CreateDirectory(Path.GetDirectoryName(newPath));
                 File.Copy(oldPath, newPath);
             }
         }

@@ -158,13 +158,11 @@ namespace Application.NDI.VPN.UI
             localNDIHXEnc.EncoderOutputComboBox.IsHitTestVisible = true;
             localNDIHXEnc.HXEncodingTypeComboBox.IsEnabled = true;
             ((UIElement)localNDIHXEnc.QualitySlider).IsEnabled = true;
-            // Takes the name held before it is recomputed just below, so the model gets the
-            // previous LocalNameOutput, not the saved proxyname.
-            localNdiVpnModel.MachineName = mainWindow.LocalNameOutput;
             // An empty saved group shows as "Public".
             mainWindow.LocalGroupName = string.IsNullOrEmpty(_data.Local.ndigroups) ? "Public" : _data.Local.ndigroups;
             _data.Local.proxyname = _data.Local.proxyname.Trim();
             mainWindow.LocalNameOutput = string.IsNullOrEmpty(_data.Local.proxyname) ? MainWindow.GetDeviceName : _data.Local.proxyname;
+            localNdiVpnModel.MachineName = mainWindow.LocalNameOutput;
                       
             //subscribe to local ndi event handlers
             localNDIHXEnc.QualitySlider.ValueChanged += mainWindow.LocalQualitySlider_ValueChanged;

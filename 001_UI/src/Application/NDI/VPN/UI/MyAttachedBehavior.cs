@@ -150,11 +150,15 @@ namespace Application.NDI.VPN.UI
         {
             bool? yesORno = null;
 
-            // The selection is committed only when the process is stopped. While it runs, nothing
-            // is pushed and the remembered index is unchanged.
+            // The selection is committed only when the process is stopped. While it runs, the
+            // combo box goes back to the remembered index.
             if (!Started)
             {
                 yesORno = true;
+            }
+            else
+            {
+                yesORno = false;
             }
 
             if (yesORno != null)

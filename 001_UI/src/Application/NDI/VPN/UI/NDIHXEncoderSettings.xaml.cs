@@ -76,7 +76,7 @@ namespace Application.NDI.VPN.UI
             DependencyProperty.Register("Ndi4AudioCompatibilityEnabled", typeof(bool), typeof(NDIHXEncoderSettings), new PropertyMetadata(true));
 
         public static readonly DependencyProperty Ndi4AudioCompatibilityProperty =
-            DependencyProperty.Register(nameof(Ndi4AudioCompatibility), typeof(bool?), typeof(MainWindow), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(Ndi4AudioCompatibility), typeof(bool?), typeof(NDIHXEncoderSettings), new PropertyMetadata(null));
 
         public string MyKey { get; set; }
 
@@ -251,8 +251,7 @@ namespace Application.NDI.VPN.UI
         }
 
         /// <summary>
-        /// Only a change to disabled is acted on here. Becoming enabled again leaves the quality
-        /// controls as they are.
+        /// Disabling the item disables the quality controls; enabling it again restores them.
         /// </summary>
         private void ComboBoxItem_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -269,6 +268,15 @@ namespace Application.NDI.VPN.UI
                     MediumQualityButton.IsEnabled = false;
                     HighQualityButton.IsEnabled = false;
                     UltraQualityButton.IsEnabled = false;
+                }
+                else
+                {
+                    QualityTextBlock.Opacity = 1;
+                    QualitySlider.IsEnabled = true;
+                    LowQualityButton.IsEnabled = true;
+                    MediumQualityButton.IsEnabled = true;
+                    HighQualityButton.IsEnabled = true;
+                    UltraQualityButton.IsEnabled = true;
                 }
             }
         }
