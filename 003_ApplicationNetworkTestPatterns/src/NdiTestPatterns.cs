@@ -267,9 +267,6 @@ namespace Application_Network_TestPatterns {
         /// freed, and the sender is destroyed under the write lock before the library is shut down.
         /// </summary>
         public void Dispose() {
-            m_srcName?.Dispose();
-            m_metadata?.Dispose();
-
             m_sendVideoFrameTimer?.Stop();
             m_sendVideoFrameTimer?.Dispose();
 
@@ -294,7 +291,12 @@ namespace Application_Network_TestPatterns {
                     Marshal.FreeHGlobal(m_frameData);
                     m_frameData = IntPtr.Zero;
                 }
+                // A tick raised before the timer stopped finds no frame and sends nothing.
+                m_videoFrame.p_data = IntPtr.Zero;
             }
+
+            m_srcName?.Dispose();
+            m_metadata?.Dispose();
 
             // Note: Do not use a read lock because it'll keep around read locks and cause deadlocks
             // The reason a lock is used here is to prevent other threads from using the sender after destroying it

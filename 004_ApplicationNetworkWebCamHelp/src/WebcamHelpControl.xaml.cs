@@ -177,7 +177,7 @@ namespace Application_Network_WebCamHelp
             }
 
 
-            if (m_disableRegistration == false || ((SubmittedRegForm == false) && string.IsNullOrEmpty(Properties.Settings.Default.RegistrationData)))
+            if (m_disableRegistration == false && ((SubmittedRegForm == false) && string.IsNullOrEmpty(Properties.Settings.Default.RegistrationData)))
             {
                 try
                 {
@@ -208,6 +208,8 @@ namespace Application_Network_WebCamHelp
             // Capability index 88 is the horizontal logical DPI, so 96 DPI gives a scalar of 1.0
             // and 144 DPI gives 1.5.
             m_dpiScalar = WIN_API.GetDeviceCaps(desktop, 88) / 96f;
+            g.ReleaseHdc(desktop);
+            g.Dispose();
 
             WebBrowser.PreviewKeyDown += WebBrowserPreviewKeyEventHandler;
 

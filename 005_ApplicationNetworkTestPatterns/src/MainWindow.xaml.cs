@@ -759,7 +759,7 @@ namespace Application_Network_TestPatterns
 
                     // Cloning to 32bpp ARGB brings every source format to one pixel layout before
                     // saving.
-                    var img2 = img.Clone(new Rectangle(0,0, img.Width, img.Height), PixelFormat.Format32bppArgb);
+                    using var img2 = img.Clone(new Rectangle(0,0, img.Width, img.Height), PixelFormat.Format32bppArgb);
 
                     if (File.Exists(p))
                     {
@@ -856,6 +856,7 @@ namespace Application_Network_TestPatterns
                         SendMessage();
                     }
                 }
+                img2.UnlockBits(img2Data);
             }
             catch { }
         }

@@ -223,8 +223,8 @@ namespace Components.UI.WindowedControls
                         }
                     }
                    
-                    string instDir =
-                            Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer", true)?.GetValue("Download Directory") as string;
+                    using RegistryKey ieKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer", true);
+                    string instDir = ieKey?.GetValue("Download Directory") as string;
                     if (instDir != null)
                     {
                         string fullDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(instDir));
@@ -264,6 +264,7 @@ namespace Components.UI.WindowedControls
 
         private void Completed(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (progressdialog != null)
             {
                 progressdialog.Close();
