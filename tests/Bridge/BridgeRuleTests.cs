@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Reactive.Subjects;
+using System.Reflection;
 using System.Threading.Tasks;
 using Application.NDI.Bridge.Common.Data;
 using Application.NDI.Bridge.Common.Models;
+using Application.NDI.Bridge.Common.Services;
 using Application.NDI.Bridge.Common.ViewModels;
 using Application.NDI.Bridge.UI.ValueExtractors;
 using Application.NDI.Common;
+using Microsoft.Extensions.Logging;
 using Xunit;
 using static Tests.Bridge.BridgeHost;
 
@@ -33,6 +38,33 @@ namespace Tests.Bridge
             Assert.Equal(string.Empty, Read<VPNBpsValueExtrator>("Receive", "Rtt=400us."));
             Assert.Equal("350", Read<VPNStatsValueExtrator>("MinRtt", "Rtt=400us. MinRtt=350us. MaxRtt=900us."));
             Assert.Equal("5960", Read<DiscoveryPortValueExtractor>("port:", "port: 5960"));
+        }
+
+        [Fact]
+        public async Task TheGpuProbeReadsTheWholeNameAfterTheWordIs()
+        {
+            using var probe = new ProxyHXTestService(Get<ILogger<ProxyHXTestService>>());
+            Assert.True(await Until(() => probe.TestCompleted));
+            var output = (Subject<string>)typeof(ProcessHost).GetField("m_output", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(probe);
+            output.OnNext("GPU #1 is");
+            output.OnNext("GPU #2 is Intel(R) Iris(R) Xe Graphics.");
+            Assert.Equal(new[] { "Auto", "Software encoder", "Intel(R) Iris(R) Xe Graphics" }, probe.GPUList);
+        }
+
+        [Fact]
+        public void TheEncoderDialogFollowsLaterGpuResults()
+        {
+            var encoder = Get<HXEncoderSettingsViewModel>();
+            var counts = new List<int>();
+            encoder.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(encoder.EncoderTypes)) counts.Add(encoder.EncoderTypes.Count); };
+            encoder.HEVCEnabled = false;
+            Assert.Equal(new[] { 2 }, counts);
+
+            Assert.Equal(NDIOutputType.SR_API, encoder.Output);
+            encoder.HasCompatibleGPU = false;
+            Assert.False(encoder.SettingsEnabled);
+            encoder.HasCompatibleGPU = true;
+            Assert.True(encoder.SettingsEnabled);
         }
 
         [Theory]

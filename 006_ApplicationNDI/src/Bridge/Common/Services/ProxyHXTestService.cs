@@ -196,12 +196,12 @@ public class ProxyHXTestService : ProcessHost, ISingletonService
                 this.TestCompleted = true;
             }).AddToDisposables(this);
 
-        // Takes the text after the first "is" in lines containing "GPU", "#" and "is", trimmed of
-        // spaces and a trailing period. A line with no text after "is" splits into one piece, so
-        // indexing [1] throws.
+        // Takes the text after the first word "is" in lines containing "GPU", "#" and "is", trimmed
+        // of spaces and a trailing period; an "is" inside the name stays in it, and a line with no
+        // text after the word gives nothing.
         Output.
             Where(x => !string.IsNullOrEmpty(x) && x.Contains("GPU") && x.Contains("#") && x.Contains("is")).
-            Select(x => x.Split(new string[] { "is" }, StringSplitOptions.RemoveEmptyEntries)[1]?.Trim().TrimEnd('.')).
+            Select(x => x.Split(new string[] { " is " }, 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)?.Trim().TrimEnd('.')).
             Where(x => !string.IsNullOrEmpty(x) && gpuList is not null && !gpuList.Contains(x)).
             Subscribe(gpuList.Add).
             AddToDisposables(this);

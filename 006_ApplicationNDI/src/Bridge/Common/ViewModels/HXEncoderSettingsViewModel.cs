@@ -52,10 +52,10 @@ public class HXEncoderSettingsViewModel : BaseDialogViewModel,
     // The null filter keeps an earlier list when the service clears its own, so the view never
     // loses its choices.
     proxyHXTestService.WhenAnyValue(x => x.GPUList                                                     ).Where(x => x != null).BindTo(this, x => x.GPUList                      ).AddToDisposables(this);
-    // Keeps SelectedGPU within GPUList: an empty, null or unlisted selection falls back to the
-    // first GPU. Setting it here raises the change again, but the second pass finds a valid entry
-    // and stops.
-    this              .WhenAnyPropertyChanged           (nameof(SelectedGPU)                           ).Subscribe(x =>
+    // Keeps SelectedGPU within GPUList, checked again when the list arrives: an empty, null or
+    // unlisted selection falls back to the first GPU. Setting it here raises the change again, but
+    // the second pass finds a valid entry and stops.
+    this              .WhenAnyPropertyChanged           (nameof(SelectedGPU), nameof(GPUList)          ).Subscribe(x =>
                                                                                                                       {
                                                                                                                         // Nothing to fall back to while the list has not
                                                                                                                         // arrived or is empty, so the selection is left as
@@ -130,22 +130,24 @@ public class HXEncoderSettingsViewModel : BaseDialogViewModel,
       })
       .Subscribe(x =>
       {
-        // A new dictionary is assigned rather than the old one cleared, so the property change
-        // fires and bound views pick up the new encoder set.
-        EncoderTypes = new Dictionary<EncoderType, string>();
+        // A new dictionary is filled and then assigned rather than the old one cleared, so the
+        // property change fires with the new encoder set in place and bound views pick it up.
+        var encoderTypes = new Dictionary<EncoderType, string>();
 
         foreach (var item in x)
         {
           var enumAttr = item.GetAttribute<DisplayNameAttribute>();
-          EncoderTypes.Add(item, enumAttr.DisplayName);
+          encoderTypes.Add(item, enumAttr.DisplayName);
         }
+
+        EncoderTypes = encoderTypes;
       })
       .AddToDisposables(this);
 
-    // HasCompatibleGPU is read at the moment Output changes and is not observed, so a later change
-    // in GPU compatibility does not re-evaluate SettingsEnabled until Output changes again.
-    this.WhenAnyValue(x => x.Output)
-        .Select(x => x == NDIOutputType.SR_API && HasCompatibleGPU)
+    // Re-evaluated when Output or GPU compatibility changes, so a test result that arrives after
+    // Output was set still counts.
+    this.WhenAnyValue(x => x.Output, x => x.HasCompatibleGPU)
+        .Select(x => x.Item1 == NDIOutputType.SR_API && x.Item2)
         .BindTo(this, x => x.SettingsEnabled)
         .AddToDisposables(this);
   }

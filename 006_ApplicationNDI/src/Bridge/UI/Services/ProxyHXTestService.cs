@@ -189,9 +189,9 @@ public class ProxyHXTestService : Common.ProcessHost, ISingletonService
             x => TestCompleted = true
         ).AddToDisposables(this);
 
-        // Takes lines mentioning "GPU", "#" and "is" and keeps the text after the first "is",
-        // trimmed and without a trailing dot, skipping empties and duplicates. Split removes every
-        // "is", including inside words, so a line like "GPU #0 is Card." yields "Card".
+        // Takes lines mentioning "GPU", "#" and "is" and keeps the text after the first word "is",
+        // trimmed and without a trailing dot, skipping empties and duplicates, so a line like
+        // "GPU #0 is Iris Card." yields "Iris Card".
         System.ObservableExtensions.Subscribe(
             Output.Where(x =>
                     !string.IsNullOrEmpty(x) &&
@@ -199,7 +199,7 @@ public class ProxyHXTestService : Common.ProcessHost, ISingletonService
                     x.Contains("#") &&
                     x.Contains("is")
                 ).Select(x =>
-                    x.Split(new[] { "is" }, StringSplitOptions.RemoveEmptyEntries)[1]?.Trim()
+                    x.Split(new[] { " is " }, 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)?.Trim()
                         .TrimEnd('.')
                 ).Where(x =>
                     !string.IsNullOrEmpty(x) &&

@@ -147,13 +147,13 @@ namespace Application.NDI.Bridge.UI.ViewModels
                 .BindTo(this, x => x.GPUList)
                 .AddToDisposables(this);
 
-            // Whenever SelectedGPU is set to a name not in GPUList, it falls back to the first
-            // entry. GPUList must be non-empty here, or First throws; setting SelectedGPU inside
-            // the handler triggers this check once more with the valid name.
-            this.WhenAnyPropertyChanged(nameof(SelectedGPU))
+            // Whenever SelectedGPU is set to a name not in GPUList, or the list arrives, it falls
+            // back to the first entry; nothing happens while the list is missing or empty. Setting
+            // SelectedGPU inside the handler triggers this check once more with the valid name.
+            this.WhenAnyPropertyChanged(nameof(SelectedGPU), nameof(GPUList))
                 .Subscribe(x =>
                 {
-                    if (!GPUList.Contains(x.SelectedGPU))
+                    if (GPUList?.Count > 0 && !GPUList.Contains(x.SelectedGPU))
                     {
                         SelectedGPU = GPUList.First();
                     }
@@ -222,8 +222,8 @@ namespace Application.NDI.Bridge.UI.ViewModels
                 })
                 .Subscribe(x =>
                 {
-                    // Clear the dictionary
-                    EncoderTypes = new Dictionary<EncoderType, string>();
+                    // A new dictionary, assigned once filled so the property change carries it
+                    Dictionary<EncoderType, string> encoderTypes = new Dictionary<EncoderType, string>();
 
                     // Add matching encoder types with display names
                     foreach (EncoderType encoderType in x)
@@ -231,16 +231,17 @@ namespace Application.NDI.Bridge.UI.ViewModels
                         // Each encoder type needs a DisplayNameAttribute; a missing one makes this
                         // line fail.
                         DisplayNameAttribute displayNameAttribute = encoderType.GetAttribute<DisplayNameAttribute>();
-                        EncoderTypes.Add(encoderType, displayNameAttribute.DisplayName);
+                        encoderTypes.Add(encoderType, displayNameAttribute.DisplayName);
                     }
+
+                    EncoderTypes = encoderTypes;
                 })
                 .AddToDisposables(this);
 
-            // HasCompatibleGPU is read once per Output change and not observed, so a later change
-            // to GPU support does not refresh SettingsEnabled until Output changes again. Only the
-            // enum value 0 counts as the default output.
-            this.WhenAnyValue(x => x.Output)
-                .Select(x => x == 0 && HasCompatibleGPU)
+            // Re-evaluated when Output or GPU support changes, so a test result that arrives after
+            // Output was set still counts. Only the enum value 0 counts as the default output.
+            this.WhenAnyValue(x => x.Output, x => x.HasCompatibleGPU)
+                .Select(x => x.Item1 == 0 && x.Item2)
                 .BindTo(this, x => x.SettingsEnabled)
                 .AddToDisposables(this);
         }
