@@ -92,11 +92,11 @@ namespace Application.NDI.Bridge.Common.Services
 
         #region Methods
 
-        public void StopProxyHX()
+        public async Task StopProxyHX()
         {
-            // Not awaited, so the limit flags below are reset while the process may still be
-            // stopping.
-            StopAsync();
+            // Awaited, so the limit flags below are reset only once the process has exited and no
+            // later output can set them again.
+            await StopAsync();
             
             EncodingLimitReached = false;
             DecodingLimitReached = false;

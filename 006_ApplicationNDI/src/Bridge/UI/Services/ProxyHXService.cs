@@ -104,12 +104,11 @@ namespace Application.NDI.Bridge.UI.Services
         }
 
         /// <summary>
-        /// StopAsync is not awaited, so the limit flags are reset while the process may still be
-        /// shutting down.
+        /// StopAsync is awaited, so the limit flags are reset only once the process has exited.
         /// </summary>
-        public void StopProxyHX()
+        public async Task StopProxyHX()
         {
-            StopAsync();
+            await StopAsync();
             EncodingLimitReached = false;
             DecodingLimitReached = false;
         }
