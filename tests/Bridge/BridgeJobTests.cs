@@ -133,6 +133,38 @@ namespace Tests.Bridge
         }
 
         [Fact]
+        public async Task AStopWhileTheTunnelWaitsForThePortTestLeavesTheHostStopped()
+        {
+            var host = Get<HostViewModel>();
+            host.Port = FreePort();
+            Assert.True(await Until(() => !host.IsPortValidationRunning));
+            host.StartCommand.Execute().Subscribe();
+            Assert.True(await Until(() => host.IsRunning));
+            host.StartCommand.Execute().Subscribe();
+            Assert.True(await Until(() => !host.IsRunning));
+
+            // Started while a port test runs, only the proxy runs and the tunnel waits for the test.
+            host.RunTestCommand.Execute().Subscribe();
+            host.StartCommand.Execute().Subscribe();
+            Assert.True(host.IsRunning && host.IsPortValidationRunning, "the tunnel waits for the port test");
+            host.StartCommand.Execute().Subscribe();
+            Assert.True(await Until(() => !host.IsPortValidationRunning && !host.IsRunning));
+            await Task.Delay(300);
+            Assert.False(host.IsRunning);
+        }
+
+        [Fact]
+        public void PortTextThatIsNoPortIsLeftAsTyped()
+        {
+            var join = Get<ConnectionViewModel>();
+            join.PortString = "70000";
+            join.PortString = "59a";
+            Assert.Equal(5990, join.Port);
+            join.PortString = "6000";
+            Assert.Equal(6000, join.Port);
+        }
+
+        [Fact]
         public void ANewKeyHasTheLengthAndSymbolsAskedFor()
         {
             var host = Get<HostViewModel>();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reactive;
 using System.Reactive.Subjects;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -9,6 +10,7 @@ using Application.NDI.Bridge.Common.Services;
 using Application.NDI.Bridge.Common.ViewModels;
 using Application.NDI.Bridge.UI.ValueExtractors;
 using Application.NDI.Common;
+using Application.NDI.Common.Attributes;
 using Microsoft.Extensions.Logging;
 using Xunit;
 using static Tests.Bridge.BridgeHost;
@@ -98,6 +100,14 @@ namespace Tests.Bridge
         }
 
         [Fact]
+        public void AHandlerReturningUnitBecomesItsCommand()
+        {
+            var model = new UnitHandler();
+            model.Command.Execute().Subscribe();
+            Assert.Equal(1, model.Calls);
+        }
+
+        [Fact]
         public void AJoinNeedsAFourPartAddressToStart()
         {
             var join = Get<ConnectionViewModel>();
@@ -117,6 +127,20 @@ namespace Tests.Bridge
             await missing.LaunchAsync();
             Assert.Equal(ProcessState.EXITED, missing.ProcessState);
             Assert.NotNull(error);
+        }
+
+        private sealed class UnitHandler : ReactiveObject
+        {
+            [Handler(nameof(Run))]
+            public ReactiveUI.ReactiveCommand<Unit, Unit> Command { get; set; }
+
+            public int Calls { get; private set; }
+
+            public Unit Run()
+            {
+                Calls++;
+                return Unit.Default;
+            }
         }
 
         private sealed class MissingProgram : ProcessHost

@@ -25,7 +25,7 @@ namespace Application.NDI.Common
         private void Rectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (DataContext is not BaseDialogViewModel viewModel) return;
-            viewModel.Drag.Execute().Subscribe(_ => { }).AddToDisposables(viewModel);
+            viewModel.Drag.Execute().Subscribe(_ => { });
         }
     }
 }

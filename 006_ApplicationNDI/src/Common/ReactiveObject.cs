@@ -90,10 +90,11 @@ namespace Application.NDI.Common
                 var paraType = method.GetParameters().FirstOrDefault()?.ParameterType;
 
                 Type type;
-                // Async handlers become Func returning the Task, which CreateFromTask expects.
-                if (!async && returnType == typeof(Unit) && paraType is null) type = typeof(Action);
-                else if (!async && returnType == typeof(Unit) && paraType is not null) type = typeof(Action<>).MakeGenericType(paraType);
-                else if (!async && returnType == typeof(Unit)) type = typeof(Action<>).MakeGenericType();
+                // Async handlers become Func returning the Task, which CreateFromTask expects; only
+                // a void handler becomes an Action, one returning Unit a Func.
+                if (!async && method.ReturnType == typeof(void) && paraType is null) type = typeof(Action);
+                else if (!async && method.ReturnType == typeof(void) && paraType is not null) type = typeof(Action<>).MakeGenericType(paraType);
+                else if (!async && method.ReturnType == typeof(void)) type = typeof(Action<>).MakeGenericType();
                 else if (paraType is null) type = typeof(Func<>).MakeGenericType(method.ReturnType);
                 else type = typeof(Func<,>).MakeGenericType(paraType, method.ReturnType);
 

@@ -19,13 +19,13 @@ namespace Application.NDI.Common
         }
 
         /// <summary>
-        /// Only reacts when the DataContext is a BaseWindowViewModel; the subscription is tied to
-        /// the view model's disposables so it ends with it.
+        /// Only reacts when the DataContext is a BaseWindowViewModel; the subscription ends with
+        /// the command, so none is kept per click.
         /// </summary>
         private void Rectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (DataContext is not BaseWindowViewModel viewModel) return;
-            viewModel.Drag.Execute().Subscribe(_ => { }).AddToDisposables(viewModel);
+            viewModel.Drag.Execute().Subscribe(_ => { });
         }
     }
 }

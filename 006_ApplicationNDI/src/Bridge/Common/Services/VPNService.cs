@@ -125,13 +125,13 @@ namespace Application.NDI.Bridge.Common.Services
                 .AddToDisposables(this);
 
             // REMARK : LOST/ADDED CONNECTIONS
+            // A close line seen when the count is 0, e.g. after StopVPN reset it, leaves it at 0.
             Output
-                .Where(x => !string.IsNullOrEmpty(x) && x.Contains("closed connection"))
+                .Where(x => !string.IsNullOrEmpty(x) && x.Contains("closed connection") && ActiveConnections > 0)
                 .Subscribe(x => ActiveConnections--)
                 .AddToDisposables(this);
 
-            // The count only follows "Accepted" and "closed" lines. ActiveConnections is unsigned,
-            // so a close line seen after StopVPN reset it to 0 wraps it to uint.MaxValue.
+            // The count only follows "Accepted" and "closed" lines.
             Output
                 .Where(x => !string.IsNullOrEmpty(x) && x.Contains("Accepted connection from"))
                 .Subscribe(x => ActiveConnections++)

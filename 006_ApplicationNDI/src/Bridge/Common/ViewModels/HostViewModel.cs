@@ -119,12 +119,14 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
         //This handles the push of the settings through the pipeline
         this.StartCommand.Subscribe(x =>
         {
-            // Start acts as a toggle for each process separately, based on its own current state.
+            // Start starts both processes; while either runs, it stops whichever runs and drops a
+            // tunnel start still waiting for the port test, so the bridge ends stopped.
+            var running = IsRunning;
             if (proxyHX.ProcessState == ProcessState.RUNNING)
             {
                 proxyHX.StopProxyHX();
             }
-            else
+            else if (!running)
             {
                 proxyHX.StartProxyHXAsync(settings.HostModel);
             }
@@ -133,13 +135,19 @@ public class HostViewModel : ConnectionViewModel, IHostData , IDataDefinition
             {
                 m_vpnService.StopVPN();
             }
+            else if (running)
+            {
+                this.PropertyChanged -= HostViewModel_PropertyChanged;
+            }
             else
             {
                 if (IsPortValidationRunning)
                 {
-                    // While a port test runs, the tunnel start is deferred: a one-shot handler
-                    // waits for IsPortValidationRunning to turn false, then starts the tunnel and
-                    // detaches itself.
+                    // While a port test runs, the tunnel start is deferred: a one-shot handler,
+                    // attached once however often Start is pressed, waits for
+                    // IsPortValidationRunning to turn false, then starts the tunnel and detaches
+                    // itself.
+                    this.PropertyChanged -= HostViewModel_PropertyChanged;
                     this.PropertyChanged += HostViewModel_PropertyChanged;
                 }
                 else

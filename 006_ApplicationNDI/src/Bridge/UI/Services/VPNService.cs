@@ -72,11 +72,12 @@ namespace Application.NDI.Bridge.UI.Services
                 logger.LogInformation($"[{ProcessName}] {x}");
             }).AddToDisposables(this);
 
-            // Each close decrements without a floor; a close line arriving while the count is
-            // already 0 wraps the uint to its maximum value.
+            // Each close decrements down to 0; a close line arriving while the count is already 0
+            // leaves it there.
             Output.Where(x =>
                 !string.IsNullOrEmpty(x)
                 && x.Contains("closed connection")
+                && ActiveConnections > 0
             ).Subscribe(x =>
             {
                 ActiveConnections -= 1;

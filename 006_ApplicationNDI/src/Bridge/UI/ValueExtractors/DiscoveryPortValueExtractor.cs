@@ -16,9 +16,8 @@ namespace Application.NDI.Bridge.UI.ValueExtractors
     {
         public Func<string, string> ExtractionFunction(string key)
         {
-            // With no key present the whole line is returned; an empty or key-only line makes Last
-            // throw.
-            return s => s.Split(new[] { key }, StringSplitOptions.RemoveEmptyEntries).Last().Trim();
+            // With no key present the whole line is returned; an empty or key-only line gives null.
+            return s => s.Split(new[] { key }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Trim();
         }
     }
 }

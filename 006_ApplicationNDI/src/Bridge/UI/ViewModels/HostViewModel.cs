@@ -73,15 +73,16 @@ namespace Application.NDI.Bridge.UI.ViewModels
             isVPNRunning.CombineLatest(isProxyRunning).Select(x => x.Item1 || x.Item2).BindTo(this, x => x.IsRunning).AddToDisposables(this);
 
             m_vpnService.ErrorCommand.Subscribe(x => ErrorCommand.Execute(x).Subscribe()).AddToDisposables(this);
-            // Each process is toggled on its own, so if only one was running, one press stops it
-            // and starts the other.
+            // Start starts both processes; while either runs, one press stops whichever runs and
+            // drops a VPN start still waiting for the port test.
             StartCommand.Subscribe(x =>
             {
+                var running = IsRunning;
                 if (proxyHX.ProcessState == ProcessState.RUNNING)
                 {
                     proxyHX.StopProxyHX();
                 }
-                else
+                else if (!running)
                 {
                     proxyHX.StartProxyHXAsync(settings.HostModel);
                 }
@@ -90,10 +91,16 @@ namespace Application.NDI.Bridge.UI.ViewModels
                 {
                     m_vpnService.StopVPN();
                 }
+                else if (running)
+                {
+                    PropertyChanged -= HostViewModel_PropertyChanged;
+                }
                 else if (IsPortValidationRunning)
                 {
-                    // Start is deferred while a port test runs; the handler below starts the VPN
-                    // once IsPortValidationRunning turns false and then detaches itself.
+                    // Start is deferred while a port test runs; the handler below, attached once,
+                    // starts the VPN once IsPortValidationRunning turns false and then detaches
+                    // itself.
+                    PropertyChanged -= HostViewModel_PropertyChanged;
                     PropertyChanged += HostViewModel_PropertyChanged;
                 }
                 else
@@ -219,7 +226,7 @@ namespace Application.NDI.Bridge.UI.ViewModels
                     m_portForwardingService.RunTestAsync(Port);
                 }
                 TryAgain = false;
-            });
+            }).AddToDisposables(this);
 
             externalfailed.Select(x => !x).BindTo(this, x => x.ShouldShowSpinner).AddToDisposables(this);
 

@@ -35,7 +35,7 @@ public class LoggingWindowViewModel : BaseWindowViewModel
   }
   
   /// <summary>
-  /// async void: exceptions from the write are not returned to any caller.
+  /// async void: a file that cannot be written fails the export through ErrorCommand, which the window shows.
   /// </summary>
   public async void Export()
   {
@@ -51,7 +51,14 @@ public class LoggingWindowViewModel : BaseWindowViewModel
       return;
 
     // Writes the entries one per line using each entry's ToString.
-    await File.WriteAllLinesAsync(saveFileDialog.FileName, LogEntries.Select(x => x.ToString()));
+    try
+    {
+      await File.WriteAllLinesAsync(saveFileDialog.FileName, LogEntries.Select(x => x.ToString()));
+    }
+    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+    {
+      ErrorCommand.Execute($"The log could not be exported: {e.Message}").Subscribe();
+    }
   }
 
   private void _AddLogEntry(LogEntry entry)

@@ -1,5 +1,7 @@
 using Application.NDI.Bridge.UI.ViewModels;
 using Application.NDI.Common;
+using Components.UI.WindowedControls;
+using Framework.UI;
 using System;
 using System.Collections.Specialized;
 using System.Windows;
@@ -18,6 +20,7 @@ public partial class LoggingWindow : BaseWindow<LoggingWindowViewModel>
     Loaded += LoggingWindow_Loaded;
     ViewModel.LogEntries.CollectionChanged += LogEntries_CollectionChanged;
     this.AddToDisposables(ViewModel.FilterCommand.Subscribe(x => OpenDialog<LogFilterDialog, LogFilterSettingsViewModel>()));
+    this.AddToDisposables(ViewModel.ErrorCommand.Subscribe(x => DialogModel.OpenDialog(new DisplayWarningDialogNoCancel("Error", x), this)));
   }
 
   private void LoggingWindow_Loaded(object sender, RoutedEventArgs e)

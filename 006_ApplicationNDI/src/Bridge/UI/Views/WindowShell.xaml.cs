@@ -22,11 +22,11 @@ public partial class WindowShell : UserControl
     // Dragging only applies when the DataContext is a window view model.
     if (DataContext is BaseWindowViewModel dialog)
     {
-      // The empty subscription exists to run the command; each click adds one more subscription to
-      // the view model's disposables.
-      dialog.AddToDisposables(dialog.Drag.Execute().Subscribe(x =>
+      // The empty subscription exists to run the command; it ends with the command, so none is
+      // kept.
+      dialog.Drag.Execute().Subscribe(x =>
       {
-      }));
+      });
     }
   }
 }
